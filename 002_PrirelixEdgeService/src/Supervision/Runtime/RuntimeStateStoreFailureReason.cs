@@ -1,0 +1,15 @@
+namespace Prirelix.Edge.Service.Supervision.Runtime;
+
+/// <summary>
+/// Describes why a runtime-state file could not be loaded or saved.
+/// </summary>
+/// <remarks>Maps to store-schema.md §6.4 failure reasons.</remarks>
+internal enum RuntimeStateStoreFailureReason
+{
+    /// <summary>
+    /// The file was read but its contents could not be parsed as JSON.
+    /// </summary>
+    MalformedJson,
+    WriteFailure,
+    ReadFailure
+}
