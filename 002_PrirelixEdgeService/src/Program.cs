@@ -231,7 +231,7 @@ internal static class Program
                 serviceProvider.GetRequiredService<ModuleLaunchFailureReporter>(),
                 new RejectingReleaseManifestSignaturePolicy(),
                 serviceProvider.GetRequiredService<IPosCoreReadinessChecker>(),
-                bootstrapCoordinatorFactory: () =>
+                bootstrap: () =>
                     serviceProvider.GetRequiredService<BootstrapUpdateCoordinator>()));
         // The interface forwards to the concrete singleton, so the control pipe and
         // RemoteUpdateHostedService share one coordinator.

@@ -105,7 +105,7 @@ internal sealed class AdministrativeUpdateControlRequestDispatcher : IControlReq
             compatibilityTarget,
             maintenanceExecutablePath,
             0L,
-            RequireSignature: false), cancellationToken).ConfigureAwait(false);
+            DatabaseStateSupportsUpdate: true), cancellationToken).ConfigureAwait(false);
 
         if (!outcome.Succeeded)
         {

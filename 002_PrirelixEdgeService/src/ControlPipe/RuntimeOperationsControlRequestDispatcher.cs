@@ -133,7 +133,7 @@ internal sealed class RuntimeOperationsControlRequestDispatcher : IControlReques
         EdgeRuntimeRestartOutcome restartOutcome = await restartCoordinator
             .RestartRuntimeAsync(cancellationToken)
             .ConfigureAwait(false);
-        if (restartOutcome.Kind != EdgeRuntimeRestartOutcomeKind.Succeeded)
+        if (restartOutcome.Kind != EdgeRuntimeRestartOutcomeKind.Restarted)
         {
             return Error(
                 request,

@@ -1,4 +1,3 @@
-using Prirelix.Edge.Contracts.Updates;
 using Prirelix.Edge.Service.Supervision.Orchestration;
 
 namespace Prirelix.Edge.Service.Hosting;

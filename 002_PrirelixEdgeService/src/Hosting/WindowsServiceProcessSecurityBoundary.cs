@@ -29,7 +29,8 @@ internal sealed class WindowsServiceProcessSecurityBoundary : IServiceProcessSec
                     [EdgeServiceIdentity.ServiceSid],
                     Array.Empty<SecurityIdentifier>(),
                     Array.Empty<SecurityIdentifier>(),
-                    Array.Empty<SecurityIdentifier>()));
+                    Array.Empty<SecurityIdentifier>(),
+                    null));
             return true;
         }
         catch (Exception exception) when (exception is not OutOfMemoryException and

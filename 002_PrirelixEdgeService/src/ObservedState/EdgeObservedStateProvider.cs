@@ -115,7 +115,7 @@ internal sealed class EdgeObservedStateProvider : IEdgeObservedStateProvider
         ModuleRuntimeState.RestartBackoff => "restart_backoff",
         ModuleRuntimeState.Failed => "failed",
         ModuleRuntimeState.Updating => "updating",
-        _ => throw new EdgeObservedStateContractException(EdgeObservedStateContractFailureReason.InvalidModuleState)
+        _ => throw new EdgeObservedStateContractException(EdgeObservedStateContractFailureReason.InvalidModule)
     };
 
     /// <summary>

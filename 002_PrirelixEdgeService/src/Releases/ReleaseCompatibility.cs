@@ -7,15 +7,8 @@ using Microsoft.Extensions.Logging;
 using Prirelix.Edge.Contracts.Diagnostics;
 using Prirelix.Edge.Contracts.Releases;
 using Prirelix.Edge.Contracts.Runtime;
-using Prirelix.Edge.Contracts.Taxonomy;
-using Prirelix.Edge.Service.Configuration;
 using Prirelix.Edge.Service.Diagnostics;
-using Prirelix.Edge.Service.Execution;
-using Prirelix.Edge.Service.Metrics;
-using Prirelix.Edge.Service.Reconciliation;
-using Prirelix.Edge.Service.Registration;
 using Prirelix.Edge.Service.Releases;
-using Prirelix.Edge.Service.Runtime;
 
 namespace Prirelix.Edge.Service.Releases;
 

@@ -120,19 +120,19 @@ internal sealed class ReleaseGarbageCollector
             ReleaseActivationStateLoadOutcome.Loaded =>
                 result.State ?? throw new ReleaseGarbageCollectionException(
                     requireState
-                        ? ReleaseGarbageCollectionFailureReason.ActiveStateFailure
-                        : ReleaseGarbageCollectionFailureReason.PreviousStateFailure),
+                        ? ReleaseGarbageCollectionFailureReason.ActiveStateCorrupt
+                        : ReleaseGarbageCollectionFailureReason.PreviousStateCorrupt),
             ReleaseActivationStateLoadOutcome.NotFound =>
                 null,
             ReleaseActivationStateLoadOutcome.Corrupt =>
                 throw new ReleaseGarbageCollectionException(
                     requireState
-                        ? ReleaseGarbageCollectionFailureReason.ActiveStateFailure
-                        : ReleaseGarbageCollectionFailureReason.PreviousStateFailure),
+                        ? ReleaseGarbageCollectionFailureReason.ActiveStateCorrupt
+                        : ReleaseGarbageCollectionFailureReason.PreviousStateCorrupt),
             _ => throw new ReleaseGarbageCollectionException(
                     requireState
-                        ? ReleaseGarbageCollectionFailureReason.ActiveStateFailure
-                        : ReleaseGarbageCollectionFailureReason.PreviousStateFailure),
+                        ? ReleaseGarbageCollectionFailureReason.ActiveStateCorrupt
+                        : ReleaseGarbageCollectionFailureReason.PreviousStateCorrupt),
         };
     }
 }

@@ -263,7 +263,7 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
                     UpdateOperationState.Failed);
             }
 
-            if (journal.Outcome == UpdateJournalLoadOutcome.Missing)
+            if (journal.Outcome == UpdateJournalLoadOutcome.NotFound)
             {
                 return ProductionUpdateResult.Success(UpdateOperationState.Idle);
             }
@@ -887,7 +887,7 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
 
         // A new operation saves its evidence before journaling Staged. Startup recovery then
         // always finds evidence for a Staged journal.
-        if (journal.Outcome == UpdateJournalLoadOutcome.Missing ||
+        if (journal.Outcome == UpdateJournalLoadOutcome.NotFound ||
             UpdateOperationStateTransitions.IsTerminal(journal.Snapshot.CurrentState))
         {
             evidenceStore.Save(new UpdateOperationEvidence(

@@ -1,9 +1,5 @@
 using System.Text.Json;
-using Prirelix.Edge.Service.Maintenance;
-using Prirelix.Edge.Service.Realtime;
-using Prirelix.Edge.Service.Realtime.Remote;
 using Prirelix.Edge.Service.Releases;
-using Prirelix.Edge.Service.Security;
 
 namespace Prirelix.Edge.Service.Updates;
 

@@ -152,7 +152,7 @@ internal sealed class UpdateActivationDriver
         // POS core readiness(HR-04)は、POS core module の起動結果または
         // checker の種類に応じて評価する。
         if (((request.PosCoreModuleId is { } posCoreId)
-                && startResult[posCoreId].Kind == OperationOutcomeKind.NotRequired)
+                && startResult[posCoreId].Kind == ModuleStartupOutcomeKind.Started)
             || this.posCoreReadinessChecker is IStorageCommitReadinessChecker)
         {
             // The checker is called only when the POS core module's start outcome is NotRequired,
@@ -196,8 +196,8 @@ internal sealed class UpdateActivationDriver
         // ForwardOnly maps to PendingForwardOnlyWithBackup, and every other class maps to
         // PendingForwardOnly.
         var target = request.MigrationClass == UpdateMigrationClass.ForwardOnly
-            ? UpdateOperationState.PendingForwardOnlyWithBackup
-            : UpdateOperationState.PendingForwardOnly;
+            ? UpdateOperationState.RepairRequired
+            : UpdateOperationState.RollingBack;
         this.AppendJournal(request.OperationId, target);
         return UpdateActivationResult.CreateFailure(reason);
     }

@@ -35,7 +35,7 @@ internal sealed class UpdateRecoveryDriver
         ArgumentNullException.ThrowIfNull(request);
 
         var load = journalStore.Load();
-        if (load.Outcome == UpdateJournalLoadOutcome.Missing)
+        if (load.Outcome == UpdateJournalLoadOutcome.NotFound)
         {
             return UpdateRecoveryResult.CreateNoAction(UpdateRecoveryDisposition.NoJournal);
         }
@@ -186,7 +186,7 @@ internal sealed class UpdateRecoveryDriver
             return false;
         }
 
-        var activeMatches = state is UpdateOperationState.DataMigrated or UpdateOperationState.HealthVerificationPending
+        var activeMatches = state is UpdateOperationState.RollbackVerifying
             ? string.Equals(active.State.ReleaseId, request.CurrentReleaseId, StringComparison.Ordinal)
             : string.Equals(active.State.ReleaseId, request.CurrentReleaseId, StringComparison.Ordinal) ||
               string.Equals(active.State.ReleaseId, request.TargetReleaseId, StringComparison.Ordinal);
@@ -195,7 +195,7 @@ internal sealed class UpdateRecoveryDriver
             return false;
         }
 
-        return previous.Outcome == ReleaseActivationStateLoadOutcome.Missing ||
+        return previous.Outcome == ReleaseActivationStateLoadOutcome.NotFound ||
             (previous.Outcome == ReleaseActivationStateLoadOutcome.Loaded &&
              previous.State is not null &&
              (string.Equals(previous.State.ReleaseId, request.CurrentReleaseId, StringComparison.Ordinal) ||
@@ -212,10 +212,10 @@ internal sealed class UpdateRecoveryDriver
     /// </summary>
     private static bool IsPreMutation(UpdateOperationState state)
     {
-        return state is UpdateOperationState.Proposed or
-            UpdateOperationState.StagedUntrusted or
-            UpdateOperationState.VerifiedInactive or
-            UpdateOperationState.RestartingChildren;
+        return state is UpdateOperationState.Downloading or
+            UpdateOperationState.Verifying or
+            UpdateOperationState.Staged or
+            UpdateOperationState.Preflight;
     }
 
     /// <summary>

@@ -2,9 +2,6 @@ namespace Prirelix.Edge.Service.Updates;
 
 using System.IO.Pipes;
 using System.Text.Json;
-using Prirelix.Edge.Contracts.Pos;
-using Prirelix.Edge.Service.Pipes;
-using Prirelix.Edge.Service.Pos;
 using Prirelix.Edge.Service.Releases;
 using Prirelix.Edge.Service.Supervision.Orchestration;
 

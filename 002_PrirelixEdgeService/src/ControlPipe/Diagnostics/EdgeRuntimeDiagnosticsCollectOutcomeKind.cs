@@ -18,6 +18,7 @@ internal enum EdgeRuntimeDiagnosticsCollectOutcomeKind
 
     /// <summary>
     /// No collector capability is composed for local caller requests.
+    /// NotComposed is kept apart from WriteFailed so callers can tell the two cases apart.
     /// </summary>
     NotComposed,
 }

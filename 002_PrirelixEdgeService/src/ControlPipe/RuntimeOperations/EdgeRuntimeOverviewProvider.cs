@@ -67,7 +67,7 @@ internal sealed class EdgeRuntimeOverviewProvider
                 ReleaseLoaded: false,
                 ReleaseId: null,
                 ReleaseVersion: null,
-                SourceCommit: null,
+                ReleaseSourceCommit: null,
                 status.Modules.Select(module => new RuntimeComponentStatusV1(
                     module.ModuleId,
                     module.ModuleId,

@@ -85,7 +85,7 @@ internal sealed class EdgeRuntimeSettingsStore
         var printers = ReadObject(paths.WindowsPrintersConfigurationPath);
         return new RuntimeSettingsPayloadV1(
             SchemaVersion: 1,
-            GeneratedAtUtc: generatedAt.UtcDateTime.ToString("O"),
+            GeneratedAt: generatedAt.UtcDateTime.ToString("O"),
             PosCore: new PosCoreSettingsV1(
                 HttpAddress: ReadString(core, "POS_HTTP_ADDR", DefaultHttpAddress),
                 LogLevel: ReadString(core, "POS_LOG_LEVEL", "INFO").ToUpperInvariant(),
@@ -104,7 +104,7 @@ internal sealed class EdgeRuntimeSettingsStore
                 ProvisioningPollInterval: ReadString(core, "POS_PROVISIONING_POLL_INTERVAL", "3s"),
                 LicenseServerUrl: ReadString(core, "LICENSE_SERVER_URL", string.Empty),
                 TerminalName: ReadString(core, "POS_EDGE_DISPLAY_NAME", DefaultTerminalName),
-                WindowsPrintersAdapterListenAddress: ReadString(core, "POS_ADAPTER_LISTEN_ADDR", string.Empty),
+                AdapterListenAddress: ReadString(core, "POS_ADAPTER_LISTEN_ADDR", string.Empty),
                 WindowsPrintersAdapterEnabled: ReadBool(core, "POS_WINDOWS_PRINTERS_ADAPTER_ENABLED", true),
                 PrintWorkerEnabled: ReadBool(core, "POS_PRINT_WORKER_ENABLED", true),
                 PrintWorkerId: ReadString(core, "POS_PRINT_WORKER_ID", "pos-print-worker-main"),

@@ -31,7 +31,7 @@ internal sealed record ModuleCrashEvidenceEntry(
 			exitCode,
 			decision.Kind == ModuleRestartDecisionKind.Restart
 				? ModuleCrashEvidenceDecision.Restart
-				: ModuleCrashEvidenceDecision.Blocked,
+				: ModuleCrashEvidenceDecision.CrashStormExceeded,
 			decision.AttemptNumber,
 			decision.Kind == ModuleRestartDecisionKind.Restart
 				? decision.Backoff.TotalSeconds

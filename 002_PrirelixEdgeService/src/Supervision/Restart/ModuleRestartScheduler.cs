@@ -40,7 +40,7 @@ internal sealed class ModuleRestartScheduler : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(transition);
         // Only Unhealthy transitions for modules still in the registry count; anything else
         // returns before the evaluator runs, so it is never charged as an attempt.
-        if (transition.Status != ModuleHealthStatus.Unhealthy
+        if (transition.Status != ModuleHealthStatus.Exited
             || !registry.TryGet(transition.ModuleId, out var module))
         {
             return;

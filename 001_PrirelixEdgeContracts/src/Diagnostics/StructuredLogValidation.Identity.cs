@@ -1,0 +1,44 @@
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Prirelix.Edge.Contracts.Diagnostics;
+
+internal static partial class StructuredLogValidation
+{
+    /// <summary>
+    /// A canonical projection stays as it is, a raw identity up to the preserved length is kept,
+    /// and a longer raw identity becomes "sha256:" plus the lowercase hex SHA-256 of its UTF-8 bytes.
+    /// </summary>
+    private static bool TryResolveIdentity(string value, bool allowEmpty, out string resolved)
+    {
+        resolved = string.Empty;
+        if (value.Length == 0)
+        {
+            return allowEmpty;
+        }
+        if (IsCanonicalIdentityProjection(value))
+        {
+            resolved = value;
+            return true;
+        }
+        if (!IsRawIdentity(value) || IsReservedIdentityRepresentation(value))
+        {
+            return false;
+        }
+        if (value.Length <= MaximumPreservedIdentityLength)
+        {
+            resolved = value;
+            return true;
+        }
+        try
+        {
+            resolved = "sha256:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
+            return true;
+        }
+        catch (Exception exception) when (!IsFatal(exception))
+        {
+            resolved = string.Empty;
+            return false;
+        }
+    }
+}
