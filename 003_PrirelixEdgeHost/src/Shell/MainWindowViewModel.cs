@@ -162,9 +162,9 @@ public sealed class MainWindowViewModel : ViewModelBase
 
         if (serviceConnectionState != EdgeServiceConnectionState.Connected)
         {
-            ShowNativeScreen(serviceConnectionState == EdgeServiceConnectionState.StartingPosDaemonStarter
-                ? NativeScreenState.StartingPosDaemonStarter
-                : NativeScreenState.Homologacao);
+            ShowNativeScreen(serviceConnectionState == EdgeServiceConnectionState.Connecting
+                ? NativeScreenState.StartingPos
+                : NativeScreenState.PosRuntimeUnavailable);
             return;
         }
 
