@@ -6,7 +6,7 @@ namespace Prirelix.Edge.Updater;
 
 internal sealed record BootstrapRollbackManifest(int SchemaVersion, string OperationId, IReadOnlyList<BootstrapRollbackFile> Files);
 
-internal sealed record BootstrapRollbackFile(string RelativePath, bool Existed, string Sha256);
+internal sealed record BootstrapRollbackFile(string RelativePath, bool Existed, string? Sha256);
 
 internal sealed class BootstrapUpdateException : Exception
 {
