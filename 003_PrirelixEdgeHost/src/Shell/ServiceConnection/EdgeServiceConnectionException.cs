@@ -6,11 +6,19 @@ namespace Prirelix.Edge.Host.Shell.ServiceConnection;
 /// </summary>
 internal sealed class EdgeServiceConnectionException : Exception
 {
-    public EdgeServiceConnectionException(EdgeServiceConnectionFailure failure, Exception? innerException = null)
+    public EdgeServiceConnectionException(
+        EdgeServiceConnectionFailure failure, Exception? innerException = null, string? serviceErrorCode = null)
         : base("edge.host.serviceConnectionFailed", innerException)
     {
         Failure = failure;
+        ServiceErrorCode = serviceErrorCode;
     }
 
     internal EdgeServiceConnectionFailure Failure { get; }
+
+    /// <summary>
+    /// The service's error code (for example RUNTIME_RESTART_FAILED) when Failure is
+    /// ServiceRejected; null otherwise.
+    /// </summary>
+    internal string? ServiceErrorCode { get; }
 }

@@ -22,3 +22,18 @@ internal interface IEdgeSettingsApplyCoordinator
         RuntimeSettingsApplyRequestV1 request,
         CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// Raised by the elevated apply; the message stays fixed and the failure tells the caller what to
+/// report.
+/// </summary>
+internal sealed class SettingsElevationException : Exception
+{
+    public SettingsElevationException(SettingsElevationFailure failure)
+        : base("edge.host.settingsElevationFailed")
+    {
+        Failure = failure;
+    }
+
+    internal SettingsElevationFailure Failure { get; }
+}
