@@ -98,7 +98,8 @@ internal sealed class AdministrativeUpdateControlRequestDispatcher : IControlReq
         }
 
         // SignalR request payloads are not signed in this repository. Apply therefore keeps the
-        // unsigned staged activation path instead of inventing an unverified release signature.
+        // staged activation path, which trusts the release through its staging proof, and raises
+        // no database-state objection of its own, so a valid staged release passes preflight.
         var outcome = await coordinator.ApplyStagedAsync(new ApplyStagedReleaseRequest(
             CreateOperationId(),
             payload.ReleaseId,

@@ -155,9 +155,9 @@ internal sealed class UpdateActivationDriver
                 && startResult[posCoreId].Kind == ModuleStartupOutcomeKind.Started)
             || this.posCoreReadinessChecker is IStorageCommitReadinessChecker)
         {
-            // The checker is called only when the POS core module's start outcome is NotRequired,
-            // or when the checker also implements IStorageCommitReadinessChecker. Otherwise the
-            // start result alone stands for POS core readiness.
+            // The checker is called only when the POS core module was started, or when the
+            // checker also implements IStorageCommitReadinessChecker. Otherwise the start result
+            // alone stands for POS core readiness.
             var posCoreReady = await this.posCoreReadinessChecker.CheckAsync(cancellationToken).ConfigureAwait(false);
             if (!posCoreReady)
             {
@@ -185,16 +185,15 @@ internal sealed class UpdateActivationDriver
     /// mutation 後の失敗を記録し、<paramref name="reason"/> を返す。
     /// </summary>
     /// <remarks>
-    /// <c>ForwardOnly</c> の場合は <c>PendingForwardOnlyWithBackup</c>、それ以外は
-    /// <c>PendingForwardOnly</c> を journal に記録する。
+    /// <c>ForwardOnly</c> の場合は <c>RepairRequired</c>、それ以外は
+    /// <c>RollingBack</c> を journal に記録する。
     /// </remarks>
     private UpdateActivationResult FailPostMutation(
         UpdateActivationRequest request,
         UpdateActivationFailureReason reason)
     {
         // The pending state depends only on the migration class, not on which step failed.
-        // ForwardOnly maps to PendingForwardOnlyWithBackup, and every other class maps to
-        // PendingForwardOnly.
+        // ForwardOnly maps to RepairRequired, and every other class maps to RollingBack.
         var target = request.MigrationClass == UpdateMigrationClass.ForwardOnly
             ? UpdateOperationState.RepairRequired
             : UpdateOperationState.RollingBack;

@@ -41,6 +41,7 @@ internal static class UpdateOperationStateTransitions
         (UpdateOperationState.Committing, UpdateOperationState.RollingBack),
         (UpdateOperationState.Committing, UpdateOperationState.RepairRequired),
         (UpdateOperationState.RollingBack, UpdateOperationState.RollbackVerifying),
+        (UpdateOperationState.RollingBack, UpdateOperationState.RepairRequired),
         (UpdateOperationState.RollbackVerifying, UpdateOperationState.RolledBack),
         (UpdateOperationState.RollbackVerifying, UpdateOperationState.RepairRequired),
     };

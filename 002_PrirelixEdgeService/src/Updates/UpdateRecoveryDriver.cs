@@ -171,8 +171,8 @@ internal sealed class UpdateRecoveryDriver
     }
 
     /// <summary>
-    /// After DataMigrated or HealthVerificationPending the active release must still be the current
-    /// one; earlier states accept either release, since a switch may or may not have happened. A
+    /// At Stopping or BackingUp the active release must still be the current one; later states
+    /// accept either release, since a switch may or may not have happened. A
     /// missing previous release is allowed, a corrupt one is not.
     /// </summary>
     private bool HasExpectedReleaseState(UpdateRecoveryRequest request, UpdateOperationState state)
@@ -186,7 +186,7 @@ internal sealed class UpdateRecoveryDriver
             return false;
         }
 
-        var activeMatches = state is UpdateOperationState.RollbackVerifying
+        var activeMatches = state is UpdateOperationState.Stopping or UpdateOperationState.BackingUp
             ? string.Equals(active.State.ReleaseId, request.CurrentReleaseId, StringComparison.Ordinal)
             : string.Equals(active.State.ReleaseId, request.CurrentReleaseId, StringComparison.Ordinal) ||
               string.Equals(active.State.ReleaseId, request.TargetReleaseId, StringComparison.Ordinal);
