@@ -4,7 +4,7 @@ namespace Prirelix.Edge.Service.Supervision.CrashEvidence;
 
 /// <summary>
 /// One crash as written to the evidence log, with the restart decision reduced to Restart or
-/// Blocked.
+/// CrashStormExceeded.
 /// </summary>
 internal sealed record ModuleCrashEvidenceEntry(
     DateTimeOffset DetectedAt,
@@ -16,8 +16,8 @@ internal sealed record ModuleCrashEvidenceEntry(
     ModuleCrashEvidencePhase Phase = ModuleCrashEvidencePhase.Runtime)
 {
 	/// <summary>
-	/// Any decision kind other than Restart is recorded as Blocked, and backoff is kept only for
-	/// restarts, so a blocked entry always has null BackoffSeconds.
+	/// Any decision kind other than Restart is recorded as CrashStormExceeded, and backoff is kept
+	/// only for restarts, so such an entry always has null BackoffSeconds.
 	/// </summary>
 	internal static ModuleCrashEvidenceEntry Capture(
 		DateTimeOffset detectedAt,

@@ -51,7 +51,7 @@ internal sealed class ModuleProcessActivator
         {
             // The process is not terminated here; disposing the job is expected to end it through
             // kill-on-close.
-            SuspendedModuleProcess.CleanupOwnedHandles(processNativeApi, handles, throwOnFailure: false);
+            SuspendedModuleProcess.CleanupOwnedHandles(processNativeApi, handles, terminateProcess: false);
             job.Dispose();
             monitor?.Dispose();
             // Fatal exceptions are rethrown only after cleanup; all others become

@@ -104,8 +104,17 @@ internal sealed class SuspendedModuleProcess: IDisposable
     internal static void CleanupOwnedHandles(
         IWindowsProcessNativeApi nativeApi,
         NativeSuspendedProcessHandles ownedHandles,
-        bool throwOnFailure)
+        bool throwOnFailure = true,
+        bool terminateProcess = true)
     {
+        if (!terminateProcess)
+        {
+            // Only the handles are closed. The caller ends the process another way, so there is
+            // no exit to wait for and nothing that can fail.
+            ownedHandles.Dispose();
+            return;
+        }
+
         ModuleProcessLaunchException? cleanupFailure = null;
         try
         {

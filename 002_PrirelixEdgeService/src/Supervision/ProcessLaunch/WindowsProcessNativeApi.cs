@@ -652,7 +652,7 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
         // The && checks on restriction bind tighter than the || checks. Each pair reads as
         // "expected this restriction and the token disagrees". Unknown or unspecified restriction
         // values skip both pairs.
-        if (requirements.RequiredTokenType != WindowsTokenType.Primary
+        if (requirements.RequiredTokenType != RequiredTokenType.Primary
             || snapshot.TokenType != WindowsProcessNativeMethods.NativeTokenType.Primary
             || !snapshot.UserSid.Equals(requirements.RequiredUserSid)
             || requirements.ExpectedRestriction == ExpectedTokenRestriction.Restricted

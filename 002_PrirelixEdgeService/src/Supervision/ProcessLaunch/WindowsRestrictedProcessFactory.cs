@@ -382,7 +382,7 @@ internal sealed class WindowsRestrictedProcessFactory : IRestrictedModuleProcess
         }
         try
         {
-            SuspendedModuleProcess.CleanupOwnedHandles(nativeApi, nativeHandles, throwOnFailure: true);
+            SuspendedModuleProcess.CleanupOwnedHandles(nativeApi, nativeHandles, terminateProcess: true);
         }
         catch (Exception cleanupException) when (!IsFatal(cleanupException))
         {

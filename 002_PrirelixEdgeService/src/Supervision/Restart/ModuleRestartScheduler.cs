@@ -3,7 +3,7 @@ using Prirelix.Edge.Service.Supervision.Health;
 namespace Prirelix.Edge.Service.Supervision.Restart;
 
 /// <summary>
-/// Turns Unhealthy health transitions into one pending restart timer per module, or reports a crash
+/// Turns Exited health transitions into one pending restart timer per module, or reports a crash
 /// storm instead of scheduling.
 /// </summary>
 internal sealed class ModuleRestartScheduler : IAsyncDisposable
@@ -38,7 +38,7 @@ internal sealed class ModuleRestartScheduler : IAsyncDisposable
     internal void HandleTransition(ModuleHealthTransition transition)
     {
         ArgumentNullException.ThrowIfNull(transition);
-        // Only Unhealthy transitions for modules still in the registry count; anything else
+        // Only Exited transitions for modules still in the registry count; anything else
         // returns before the evaluator runs, so it is never charged as an attempt.
         if (transition.Status != ModuleHealthStatus.Exited
             || !registry.TryGet(transition.ModuleId, out var module))
