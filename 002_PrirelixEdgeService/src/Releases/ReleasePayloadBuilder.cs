@@ -46,7 +46,7 @@ internal static class ReleasePayloadBuilder
             var path = Path.Combine(source,
                 component.SourceRelativePath.Replace('/', Path.DirectorySeparatorChar));
             // File components must exist; directory components must exist and be non-empty.
-            if ((component.SourceKind == InitialReleaseComponentSourceKind.File)
+            if ((component.SourceKind == InitialReleaseSourceKind.File)
                 ? !File.Exists(path)
                 : !Directory.Exists(path) || !Directory.EnumerateFileSystemEntries(path).Any())
             {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Prirelix.Edge.Service.Releases;
 
 namespace Prirelix.Edge.Service.Updates;
 

@@ -4,7 +4,7 @@ using Prirelix.Edge.Service.Releases;
 
 namespace Prirelix.Edge.Service.Updates;
 
-internal sealed class UpdateJournalFileSystem : IUpdateJournalFileSystem
+internal sealed class UpdateJournalFileSystem : IUpdateJournalFileSystem, IReleaseStateFileSystem
 {
     public bool FileExists(string path) => File.Exists(path);
 
