@@ -11,9 +11,10 @@ internal sealed class MachineDataPaths
     private const string ConfigurationVariable = "PRIRELIX_CONFIG_PATH";
     private const string DatabaseVariable = "PRIRELIX_DATABASE_PATH";
 
-    private MachineDataPaths(string rootDirectory)
+    private MachineDataPaths(string rootDirectory, bool isDefaultRoot)
     {
         RootDirectory = rootDirectory;
+        IsDefaultRoot = isDefaultRoot;
         StateDirectory = Path.Combine(rootDirectory, "state");
         LogsDirectory = Path.Combine(rootDirectory, "logs");
         DiagnosticsDirectory = Path.Combine(rootDirectory, "diagnostics");
@@ -34,6 +35,12 @@ internal sealed class MachineDataPaths
     }
 
     internal string RootDirectory { get; }
+
+    /// <summary>
+    /// False when the root came from <c>--data-root</c>; the service registration then carries
+    /// the same option.
+    /// </summary>
+    internal bool IsDefaultRoot { get; }
 
     internal string StateDirectory { get; }
 
@@ -92,10 +99,12 @@ internal sealed class MachineDataPaths
     /// </summary>
     internal static MachineDataPaths CreateDefault()
     {
-        return Create(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Prirelix",
-            "Edge"));
+        return Create(
+            Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "Prirelix",
+                "Edge"),
+            isDefaultRoot: true);
     }
 
     /// <summary>
@@ -103,7 +112,9 @@ internal sealed class MachineDataPaths
     /// root is also written into the registered service command line. A trailing separator is
     /// dropped.
     /// </summary>
-    internal static MachineDataPaths Create(string rootDirectory)
+    internal static MachineDataPaths Create(string rootDirectory) => Create(rootDirectory, isDefaultRoot: false);
+
+    private static MachineDataPaths Create(string rootDirectory, bool isDefaultRoot)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(rootDirectory);
         if (!Path.IsPathFullyQualified(rootDirectory) ||
@@ -114,7 +125,8 @@ internal sealed class MachineDataPaths
         }
 
         return new MachineDataPaths(
-            Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootDirectory)));
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootDirectory)),
+            isDefaultRoot);
     }
 
     /// <summary>
