@@ -1,0 +1,205 @@
+using System.IO.Pipes;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Prirelix.Edge.Contracts.Control;
+using Prirelix.Edge.Updater;
+
+namespace Prirelix.Edge.Tests.Updater;
+
+public sealed class BootstrapUpdateRunnerTests : IDisposable
+{
+    private const string OperationId = "op_0123456789abcdef";
+    private const string ServiceFile = "Prirelix.Edge.Service/Prirelix.Edge.Service.dll";
+    private const string HostFile = "Prirelix.Edge.Host/Prirelix.Edge.Host.exe";
+
+    private readonly string root = Directory.CreateTempSubdirectory("prirelix-updater-").FullName;
+    private readonly List<string> events = [];
+
+    public void Dispose() => Directory.Delete(root, recursive: true);
+
+    private string OperationDirectory => Path.Combine(root, "data", "state", "bootstrap-updates", OperationId);
+
+    private string Installed(string relativePath) => Path.Combine(root, "pf", "Prirelix", "Edge", relativePath);
+
+    private BootstrapUpdateRunner Runner(string reportedServiceVersion)
+    {
+        var windows = new WindowsParts(events, reportedServiceVersion);
+        return new BootstrapUpdateRunner(new TempRootFileSystem(Path.Combine(root, "data"), Path.Combine(root, "pf")), windows, windows, windows);
+    }
+
+    /// <summary>An installed 1.0.0 service and a staged 2.0.0 service plus a new host, planned as the service plans them.</summary>
+    private void Stage()
+    {
+        Write(Installed(ServiceFile), "service 1.0.0");
+        (string Path, string Content)[] files = [(ServiceFile, "service 2.0.0"), (HostFile, "host 2.0.0")];
+        foreach (var file in files)
+        {
+            Write(Path.Combine(OperationDirectory, "payload", file.Path), file.Content);
+        }
+
+        var plan = new BootstrapUpdatePlan(1, OperationId, "Prirelix.Edge.Service", "2.0.0", "1.0.0", TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5),
+            files.Select(file => new BootstrapUpdateFile(file.Path, Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(file.Content))))).ToList());
+        File.WriteAllBytes(Path.Combine(OperationDirectory, "bootstrap-update.json"), JsonSerializer.SerializeToUtf8Bytes(plan));
+    }
+
+    private static void Write(string path, string content)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+    }
+
+    [Fact]
+    public void UpdateReplacesFilesAndCommitsOnceTheNewServiceIsReady()
+    {
+        Stage();
+
+        var result = Runner(reportedServiceVersion: "2.0.0").Run(OperationId);
+
+        Assert.Equal(BootstrapUpdateResult.Success, result);
+        Assert.Equal(["service.waitStopped", "host.stop", "service.start", "probe 2.0.0", "host.restart True"], events);
+        Assert.Equal("service 2.0.0", File.ReadAllText(Installed(ServiceFile)));
+        Assert.Equal("host 2.0.0", File.ReadAllText(Installed(HostFile)));
+        Assert.Equal("service 1.0.0", File.ReadAllText(Path.Combine(OperationDirectory, "backup", ServiceFile)));
+        Assert.True(File.Exists(Path.Combine(OperationDirectory, "committed")));
+    }
+
+    [Fact]
+    public void UpdateRollsBackWhenTheNewServiceNeverReportsItsVersion()
+    {
+        Stage();
+
+        var result = Runner(reportedServiceVersion: "1.0.0").Run(OperationId);
+
+        Assert.Equal(BootstrapUpdateResult.CreateRolledBack(BootstrapUpdateFailureReason.ExecutionFailed), result);
+        Assert.Equal(
+            ["service.waitStopped", "host.stop", "service.start", "probe 2.0.0",
+             "host.stop", "service.stop", "service.waitStopped", "service.start", "probe 1.0.0", "host.restart True"],
+            events);
+        Assert.Equal("service 1.0.0", File.ReadAllText(Installed(ServiceFile)));
+        Assert.False(File.Exists(Installed(HostFile)));
+        Assert.True(File.Exists(Path.Combine(OperationDirectory, "backup", "rolled-back")));
+        Assert.False(File.Exists(Path.Combine(OperationDirectory, "committed")));
+    }
+
+    [Fact]
+    public void PayloadThatDoesNotMatchThePlanIsRejectedWithoutTouchingTheInstall()
+    {
+        Stage();
+        Write(Path.Combine(OperationDirectory, "payload", HostFile), "tampered");
+
+        var result = Runner(reportedServiceVersion: "2.0.0").Run(OperationId);
+
+        Assert.Equal(BootstrapUpdateResult.Rejected(BootstrapUpdateFailureReason.PayloadVerificationFailed), result);
+        Assert.Equal(["host.restart False"], events);
+        Assert.Equal("service 1.0.0", File.ReadAllText(Installed(ServiceFile)));
+        Assert.False(File.Exists(Installed(HostFile)));
+        Assert.False(Directory.Exists(Path.Combine(OperationDirectory, "backup")));
+    }
+
+    [Theory]
+    [InlineData("op_short")]
+    [InlineData("OP_0123456789abcdef")]
+    [InlineData("op_0123456789abcdef/../x")]
+    public void MalformedOperationIdIsRejectedBeforeAnythingRuns(string operationId)
+    {
+        Assert.Equal(Program.InvalidArgumentsExitCode, Program.Main(["--operation-id", operationId]));
+
+        var result = Runner(reportedServiceVersion: "2.0.0").Run(operationId);
+
+        Assert.Equal(BootstrapUpdateResult.Rejected(BootstrapUpdateFailureReason.InvalidOperationId), result);
+        Assert.Empty(events);
+    }
+
+    /// <summary>The real file operations under temporary roots in place of the registry and Program Files.</summary>
+    private sealed class TempRootFileSystem(string dataRoot, string programFiles) : IBootstrapUpdateFileSystem
+    {
+        private readonly BootstrapUpdateFileSystem files = new();
+
+        public string GetMachineDataRoot() => dataRoot;
+        public string GetProgramFiles() => programFiles;
+        public string Combine(params string[] paths) => files.Combine(paths);
+        public bool FileExists(string path) => files.FileExists(path);
+        public byte[] ReadAllBytes(string path) => files.ReadAllBytes(path);
+        public void CopyFile(string sourcePath, string destinationPath, bool overwrite) => files.CopyFile(sourcePath, destinationPath, overwrite);
+        public void DeleteFile(string path) => files.DeleteFile(path);
+        public void WriteAllBytesAtomically(string path, ReadOnlySpan<byte> contents) => files.WriteAllBytesAtomically(path, contents);
+    }
+
+    /// <summary>SCM, the control pipe and Task Scheduler: records the calls; the service only ever reports one version.</summary>
+    private sealed class WindowsParts(List<string> events, string reportedServiceVersion)
+        : IBootstrapServiceController, IBootstrapServiceReadinessProbe, IBootstrapHostController
+    {
+        public void Stop(string serviceName) => events.Add("service.stop");
+        public void Start(string serviceName) => events.Add("service.start");
+        public void WaitForStopped(string serviceName, TimeSpan timeout) => events.Add("service.waitStopped");
+
+        public void WaitForReady(string expectedServiceVersion, TimeSpan timeout)
+        {
+            events.Add("probe " + expectedServiceVersion);
+            if (expectedServiceVersion != reportedServiceVersion)
+            {
+                throw new TimeoutException();
+            }
+        }
+
+        public bool StopForUpdate(TimeSpan timeout)
+        {
+            events.Add("host.stop");
+            return true;
+        }
+
+        public void RestartAfterUpdate(bool wasRunning, TimeSpan timeout) => events.Add("host.restart " + wasRunning);
+    }
+}
+
+public sealed class NamedPipeBootstrapServiceReadinessProbeTests
+{
+    private readonly string pipeName = "prirelix-updater-" + Guid.NewGuid().ToString("N");
+
+    [Fact]
+    public async Task ProbeReturnsOnceTheServiceStartsAndReportsTheExpectedVersion()
+    {
+        using var stop = new CancellationTokenSource();
+        var server = Task.Run(() => ServeStatusAsync("2.0.0", startDelay: TimeSpan.FromMilliseconds(300), stop.Token));
+
+        new NamedPipeBootstrapServiceReadinessProbe(pipeName).WaitForReady("2.0.0", TimeSpan.FromSeconds(10));
+
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server);
+    }
+
+    [Fact]
+    public async Task ProbeTimesOutWhileTheServiceReportsAnotherVersion()
+    {
+        using var stop = new CancellationTokenSource();
+        var server = Task.Run(() => ServeStatusAsync("1.0.0", TimeSpan.Zero, stop.Token));
+
+        Assert.Throws<TimeoutException>(() =>
+            new NamedPipeBootstrapServiceReadinessProbe(pipeName).WaitForReady("2.0.0", TimeSpan.FromSeconds(1)));
+
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server);
+    }
+
+    /// <summary>Answers runtime.status.get the way the service does, one request per connection.</summary>
+    private async Task ServeStatusAsync(string componentVersion, TimeSpan startDelay, CancellationToken cancellationToken)
+    {
+        await Task.Delay(startDelay, cancellationToken);
+        while (true)
+        {
+            await using var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            await server.WaitForConnectionAsync(cancellationToken);
+            // A probe whose time ran out while connecting closes without asking.
+            if (await ControlFrameCodec.ReadRequestAsync(server, cancellationToken) is not { } request)
+            {
+                continue;
+            }
+
+            Assert.Equal(ControlOperations.RuntimeStatusGet, request.Operation);
+            var build = new RuntimeBuildInfoV1("Prirelix Edge", "Prirelix.Edge.Service", componentVersion, new string('a', 40), "2026-01-01T00:00:00.0000000Z", ".NET 10");
+            var payload = JsonSerializer.SerializeToElement(new RuntimeStatusPayloadV1(1, "2026-01-01T00:00:00Z", "Healthy", 0, build), JsonSerializerOptions.Strict);
+            await ControlFrameCodec.WriteResponseAsync(server, new ControlResponseEnvelope(1, request.RequestId, true, payload, null), cancellationToken);
+        }
+    }
+}
