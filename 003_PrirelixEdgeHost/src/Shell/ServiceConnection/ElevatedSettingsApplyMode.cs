@@ -42,9 +42,10 @@ internal static class ElevatedSettingsApplyMode
         {
             request = ElevatedSettingsRequestFile.ReadAndDelete(requestPath, expectedDigest);
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException)
+        catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException
+            or JsonException or ArgumentException or NotSupportedException)
         {
-            // InvalidDataException (path, size, digest) is an IOException.
+            // InvalidDataException carries the refused path, size or digest.
             return ElevatedSettingsApplyCoordinator.ApplyFailedExitCode;
         }
 

@@ -57,8 +57,8 @@ internal sealed partial class SettingsWindow : Window
         // The request uses the pos_core names; of the printer part only the instance id is applied.
         var fields = JsonSerializer.SerializeToNode(settings.PosCore, Options)!.AsObject();
         fields["windows_printers_instance_id"] = settings.WindowsPrinters.InstanceId;
-        fields["windows_printers_mode"] = settings.WindowsPrinters.Mode;
-        fields["windows_printers_core_address"] = settings.WindowsPrinters.CoreAddress;
+        fields["windows_printers.mode"] = settings.WindowsPrinters.Mode;
+        fields["windows_printers.core_address"] = settings.WindowsPrinters.CoreAddress;
         FieldGrid.Children.Clear();
         FieldGrid.RowDefinitions.Clear();
         editors.Clear();
