@@ -1,8 +1,8 @@
 using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Hosting;
 using Prirelix.Edge.Contracts.Control;
+using Prirelix.Edge.Service.Updates;
 using Prirelix.Edge.Updater;
 
 namespace Prirelix.Edge.Tests.Updater;
@@ -28,19 +28,17 @@ public sealed class BootstrapUpdateRunnerTests : IDisposable
         return new BootstrapUpdateRunner(new TempRootFileSystem(Path.Combine(root, "data"), Path.Combine(root, "pf")), windows, windows, windows);
     }
 
-    /// <summary>An installed 1.0.0 service and a staged 2.0.0 service plus a new host, planned as the service plans them.</summary>
+    /// <summary>An installed 1.0.0 service, and a 2.0.0 service plus a new host staged by the service's own coordinator.</summary>
     private void Stage()
     {
         Write(Installed(ServiceFile), "service 1.0.0");
-        (string Path, string Content)[] files = [(ServiceFile, "service 2.0.0"), (HostFile, "host 2.0.0")];
-        foreach (var file in files)
-        {
-            Write(Path.Combine(OperationDirectory, "payload", file.Path), file.Content);
-        }
-
-        var plan = new BootstrapUpdatePlan(1, OperationId, "Prirelix.Edge.Service", "2.0.0", "1.0.0", TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5),
-            files.Select(file => new BootstrapUpdateFile(file.Path, Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(file.Content))))).ToList());
-        File.WriteAllBytes(Path.Combine(OperationDirectory, "bootstrap-update.json"), JsonSerializer.SerializeToUtf8Bytes(plan));
+        var verified = Path.Combine(root, "verified");
+        Write(Path.Combine(verified, ServiceFile), "service 2.0.0");
+        Write(Path.Combine(verified, HostFile), "host 2.0.0");
+        var broker = new RecordingBroker();
+        new BootstrapUpdateCoordinator(Path.Combine(root, "data", "state"), broker, broker).PrepareAndLaunch(
+            new VerifiedBootstrapUpdateRequest(OperationId, verified, "2.0.0", "1.0.0", TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), [ServiceFile, HostFile]));
+        Assert.Equal(OperationId, broker.LaunchedOperationId);
     }
 
     private static void Write(string path, string content)
@@ -109,6 +107,17 @@ public sealed class BootstrapUpdateRunnerTests : IDisposable
 
         Assert.Equal(BootstrapUpdateResult.Rejected(BootstrapUpdateFailureReason.InvalidOperationId), result);
         Assert.Empty(events);
+    }
+
+    /// <summary>Task Scheduler's side of the hand-over: the updater is run by the test itself.</summary>
+    private sealed class RecordingBroker : IBootstrapUpdaterBroker, IHostApplicationLifetime
+    {
+        public string? LaunchedOperationId { get; private set; }
+        public CancellationToken ApplicationStarted => CancellationToken.None;
+        public CancellationToken ApplicationStopping => CancellationToken.None;
+        public CancellationToken ApplicationStopped => CancellationToken.None;
+        public void Run(string operationId) => LaunchedOperationId = operationId;
+        public void StopApplication() { }
     }
 
     /// <summary>The real file operations under temporary roots in place of the registry and Program Files.</summary>
