@@ -19,13 +19,13 @@ internal sealed class EdgeServiceLifecycleEventLogger : IHostedService
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
-        Write("service.start");
+        Write("start");
         return Task.CompletedTask;
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
-        Write("service.stop");
+        Write("stop");
         return Task.CompletedTask;
     }
 
