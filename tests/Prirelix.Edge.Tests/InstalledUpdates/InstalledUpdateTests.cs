@@ -138,6 +138,29 @@ public sealed class InstalledUpdateTests : IDisposable
         Assert.Equal(reason, result.FailureReason.ToString());
     }
 
+    [Fact]
+    public void HandoffLoadsWhatWasSavedAndRefusesAnEditedBinding()
+    {
+        var handoff = new LocalInstallerHandoff(paths);
+        var binding = new InstalledBundleEvidence("local-installed-bundle-v1", root, "installer_" + new string('3', 32), ReleaseA, ReleaseB,
+            new string('c', 64), new string('d', 64), new Dictionary<string, string> { ["modules/a.exe"] = new string('e', 64) }, [], null, [], "none");
+        handoff.Save(binding, new PlainProof());
+        handoff.RememberActive(binding, new PlainProof());
+
+        Assert.Equal(JsonSerializer.Serialize(binding), JsonSerializer.Serialize(handoff.Load(new PlainProof())));
+        Assert.Equal(JsonSerializer.Serialize(binding), JsonSerializer.Serialize(handoff.LoadRelease(ReleaseB, new PlainProof())));
+        Assert.Null(handoff.LoadRelease(ReleaseA, new PlainProof()));
+        Assert.Throws<InvalidDataException>(() => handoff.BeginAttempt("installer_" + new string('4', 32)));
+        var pending = Path.Combine(paths.StateDirectory, "installer-handoff.json");
+        var envelope = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(pending))!;
+        envelope["binding"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(
+            Encoding.UTF8.GetString(Convert.FromBase64String(envelope["binding"]!.GetValue<string>())).Replace("\"none\"", "\"forward-only\"")));
+        File.WriteAllText(pending, envelope.ToJsonString());
+        Assert.Throws<InvalidDataException>(() => handoff.Load(new PlainProof()));
+        handoff.Finish();
+        Assert.False(handoff.Exists);
+    }
+
     private UpdateOperationState[] States() => journal.Load().Snapshot!.Entries.Select(entry => entry.State).ToArray();
 
     private static ReleaseCompatibilityTarget Target(string platform = "windows") => new(platform, "amd64",
