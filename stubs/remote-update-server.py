@@ -75,6 +75,8 @@ artifact_id = json.loads(command)["ArtifactId"]
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def do_POST(self):
         body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", "0"))) or b"{}")
         message = body.get("message") or {}
