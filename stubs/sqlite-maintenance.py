@@ -51,7 +51,7 @@ def state(database, storage):
         "Plan": {
             "StorageID": storage,
             "CurrentVersion": max(versions, default=0),
-            "TargetVersion": max((m["Version"] for m in info["Migrations"]), default=0),
+            "TargetVersion": info["MaxVersion"],
             # A database with tables but no marker table holds a schema the tool must adopt.
             "Adoption": "mh_pos_db_migrations" not in tables and len(tables) > 0,
             "AppliedVersions": versions,
