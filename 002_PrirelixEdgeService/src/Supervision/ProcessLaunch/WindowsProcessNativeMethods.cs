@@ -43,7 +43,6 @@ internal static class WindowsProcessNativeMethods
     internal enum NativeTokenType
     {
         Primary = 1,
-        Impersonation = 2,
     }
 
     [StructLayout(LayoutKind.Sequential)]
