@@ -18,7 +18,7 @@ namespace Prirelix.Edge.Tests.Supervision;
 /// </summary>
 internal sealed class SupervisionHarness : IWindowsProcessNativeApi, IWindowsJobNativeApi, IAsyncDisposable
 {
-    internal static readonly WindowsModuleRestartV1 Restart = new("on-failure", 1, 8, 2, 600);
+    private readonly string root;
     private readonly ConcurrentDictionary<nint, Child> children = new();
     private readonly ConcurrentDictionary<nint, List<Child>> jobs = new();
     private readonly ITrustedModuleExecutionContextResolver resolver;
@@ -26,8 +26,8 @@ internal sealed class SupervisionHarness : IWindowsProcessNativeApi, IWindowsJob
 
     internal SupervisionHarness(params (WindowsModuleV1 Module, string Script)[] modules)
     {
-        Root = Directory.CreateTempSubdirectory("edge-supervision-").FullName;
-        string releaseDirectory = Path.Combine(Root, "release");
+        root = Directory.CreateTempSubdirectory("edge-supervision-").FullName;
+        string releaseDirectory = Path.Combine(root, "release");
         foreach ((WindowsModuleV1 module, string script) in modules)
         {
             string path = Path.Combine(releaseDirectory, module.Entrypoint);
@@ -36,7 +36,7 @@ internal sealed class SupervisionHarness : IWindowsProcessNativeApi, IWindowsJob
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
-        Paths = MachineDataPaths.Create(Path.Combine(Root, "data"));
+        Paths = MachineDataPaths.Create(Path.Combine(root, "data"));
         // Provisioning creates the data tree on a machine; the modules' working directory is its
         // root.
         foreach (string directory in Paths.Directories)
@@ -57,8 +57,6 @@ internal sealed class SupervisionHarness : IWindowsProcessNativeApi, IWindowsJob
             stateStore: new RuntimeStateStore(Path.Combine(Paths.StateDirectory, "runtime-state.json")),
             crashEvidenceRecorder: new ModuleCrashEvidenceRecorder(Paths.LogsDirectory));
     }
-
-    internal string Root { get; }
 
     internal MachineDataPaths Paths { get; }
 
@@ -87,7 +85,7 @@ internal sealed class SupervisionHarness : IWindowsProcessNativeApi, IWindowsJob
             WindowsModulePoliciesV1.DataRootWorkingDirectory,
             health ?? new WindowsModuleProcessHealthV1(5, 1),
             new WindowsModuleShutdownV1("process-signal", 1),
-            Restart,
+            new WindowsModuleRestartV1("on-failure", 1, 8, 2, 600),
             dependencies ?? []);
 
     internal ManagedModuleProcess Activate(string moduleId) =>
@@ -183,7 +181,7 @@ internal sealed class SupervisionHarness : IWindowsProcessNativeApi, IWindowsJob
             child.Kill();
         }
 
-        Directory.Delete(Root, recursive: true);
+        Directory.Delete(root, recursive: true);
     }
 
     private sealed class Child(string moduleId, Process process)

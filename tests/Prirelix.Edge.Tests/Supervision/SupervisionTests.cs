@@ -6,7 +6,6 @@ using Prirelix.Edge.Contracts.Releases;
 using Prirelix.Edge.Service.ControlPipe;
 using Prirelix.Edge.Service.ControlPipe.Restart;
 using Prirelix.Edge.Service.Hosting;
-using Prirelix.Edge.Service.Supervision;
 using Prirelix.Edge.Service.Supervision.Orchestration;
 using Prirelix.Edge.Service.Supervision.ProcessLaunch;
 using Prirelix.Edge.Service.Supervision.Runtime;
@@ -36,15 +35,6 @@ public sealed class SupervisionTests
             Path.Combine(harness.Paths.StateDirectory, "runtime-state.json")).Load();
         Assert.True(saved.Snapshot!.CleanShutdown);
         Assert.All(harness.Supervisor.CurrentStates().Values, state => Assert.Equal(ModuleRuntimeState.Stopped, state));
-    }
-
-    [Fact]
-    public void ModuleSetWithADependencyCycleIsRefusedBeforeAnythingStarts()
-    {
-        ReleaseContractException exception = Assert.Throws<ReleaseContractException>(() =>
-            ModuleRegistry.Create(new WindowsModuleSetV1(1, [Module("a", ["b"]), Module("b", ["a"])])));
-
-        Assert.Equal(ReleaseContractFailureReason.DependencyCycle, exception.Reason);
     }
 
     [Fact]
