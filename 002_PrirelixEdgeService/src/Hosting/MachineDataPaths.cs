@@ -7,7 +7,6 @@ namespace Prirelix.Edge.Service.Hosting;
 /// </summary>
 internal sealed class MachineDataPaths
 {
-    private const string DataRootVariable = "PRIRELIX_DATA_ROOT";
     private const string ConfigurationVariable = "PRIRELIX_CONFIG_PATH";
     private const string DatabaseVariable = "PRIRELIX_DATABASE_PATH";
 
@@ -138,7 +137,6 @@ internal sealed class MachineDataPaths
         ArgumentNullException.ThrowIfNull(session);
         return new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            [DataRootVariable] = RootDirectory,
             [ConfigurationVariable] = PosEdgeConfigurationPath,
             [DatabaseVariable] = PosEdgeDatabasePath,
             ["POS_ADAPTER_PIPE_NAME"] = session.PipeName,
@@ -154,7 +152,6 @@ internal sealed class MachineDataPaths
         ArgumentNullException.ThrowIfNull(session);
         return new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            [DataRootVariable] = RootDirectory,
             [ConfigurationVariable] = WindowsPrintersConfigurationPath,
             [DatabaseVariable] = WindowsPrintersDatabasePath,
             ["WINDOWS_PRINTERS_PIPE_NAME"] = session.PipeName,
