@@ -1,9 +1,5 @@
 using System.IO.Compression;
-using System.Reflection;
 using Prirelix.Edge.Contracts.Releases;
-using Prirelix.Edge.Contracts.Runtime;
-using Prirelix.Edge.Service.ControlPipe.RuntimeOperations;
-using Prirelix.Edge.Service.ControlPipe.StatusEvents;
 using Prirelix.Edge.Service.Hosting;
 using Prirelix.Edge.Service.Releases;
 
@@ -35,8 +31,6 @@ internal sealed class ReleaseFixture : IDisposable
     internal string Install { get; }
 
     internal MachineDataPaths Paths { get; }
-
-    internal static BuildMetadata Build => BuildMetadataReader.Read(typeof(ReleaseStore).Assembly);
 
     internal ReleaseStore Store => new(Paths.ReleasesDirectory);
 
@@ -122,20 +116,6 @@ public sealed class ReleaseJobTests
         Assert.True(fixture.Store.TryGetReleaseDirectory(active.State!.ReleaseId, out var directory));
         Assert.True(File.Exists(Path.Combine(directory, "modules", "Prirelix.Edge.Backend", "Prirelix.Edge.Backend.exe")));
         Assert.True(File.Exists(Path.Combine(directory, "ui", "Prirelix.Edge.UI", "index.html")));
-    }
-
-    [Fact]
-    public async Task RuntimeOverviewReportsTheActiveRelease()
-    {
-        using var fixture = new ReleaseFixture();
-        await InitialReleaseStager.StageAsync(fixture.Install, ReleaseFixture.Build, fixture.Store, fixture.State, Path.Combine(fixture.Root, "work"), CancellationToken.None);
-        var active = fixture.State.LoadActive().State!;
-
-        var overview = new EdgeRuntimeOverviewProvider(new BuildMetadataEdgeRuntimeStatusProvider(ReleaseFixture.Build), fixture.Paths, fixture.Install).GetOverview();
-
-        Assert.True(overview.ReleaseLoaded);
-        Assert.Equal(active.ReleaseId, overview.ReleaseId);
-        Assert.Equal("1.0.0", overview.ReleaseVersion);
     }
 }
 

@@ -87,6 +87,9 @@ public sealed class ServiceJobsTests : IDisposable
         var status = Ok(await SendAsync("runtime.status.get", "{}", ControlPipeClientCapability.Viewer));
 
         Assert.True(overview.GetProperty("release_loaded").GetBoolean());
+        Assert.Equal(
+            new ReleaseStateStore(paths.ActiveReleaseStatePath, paths.PreviousReleaseStatePath).LoadActive().State!.ReleaseId,
+            overview.GetProperty("release_id").GetString());
         Assert.Equal("1.0.0", overview.GetProperty("release_version").GetString());
         string?[] ids = ["Prirelix.Edge.Backend", "Prirelix.Edge.Adapter.Windows"];
         Assert.Equal(ids, overview.GetProperty("modules").EnumerateArray().Select(module => module.GetProperty("module_id").GetString()));
