@@ -12,23 +12,16 @@ internal static partial class StructuredLogValidation
     private static bool TryResolveIdentity(string value, bool allowEmpty, out string resolved)
     {
         resolved = string.Empty;
-        if (value.Length == 0)
-        {
-            return allowEmpty;
-        }
-        if (IsCanonicalIdentityProjection(value))
+        if (IsResolvedIdentity(value, allowEmpty))
         {
             resolved = value;
             return true;
         }
-        if (!IsRawIdentity(value) || IsReservedIdentityRepresentation(value))
+        // Of the rest only a raw identity longer than the preserved length is projected; no value
+        // that long is reserved.
+        if (value.Length <= MaximumPreservedIdentityLength || !IsRawIdentity(value))
         {
             return false;
-        }
-        if (value.Length <= MaximumPreservedIdentityLength)
-        {
-            resolved = value;
-            return true;
         }
         try
         {
@@ -37,7 +30,6 @@ internal static partial class StructuredLogValidation
         }
         catch (Exception exception) when (!IsFatal(exception))
         {
-            resolved = string.Empty;
             return false;
         }
     }
