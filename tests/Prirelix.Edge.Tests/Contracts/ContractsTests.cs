@@ -10,14 +10,12 @@ namespace Prirelix.Edge.Tests.Contracts;
 
 public sealed class ControlFrameTests
 {
-    private static ControlRequestEnvelope Request(string operation = ControlOperations.RuntimeStatusGet) =>
-        new(1, "req-1", operation, JsonDocument.Parse("{}").RootElement);
-
     [Fact]
     public async Task RequestAndResponseFramesRoundTrip()
     {
         using var stream = new MemoryStream();
-        await ControlFrameCodec.WriteRequestAsync(stream, Request());
+        await ControlFrameCodec.WriteRequestAsync(
+            stream, new ControlRequestEnvelope(1, "req-1", ControlOperations.RuntimeStatusGet, JsonDocument.Parse("{}").RootElement));
         var response = new ControlResponseEnvelope(1, "req-1", true, JsonDocument.Parse("{\"a\":1}").RootElement, null);
         await ControlFrameCodec.WriteResponseAsync(stream, response);
         stream.Position = 0;
