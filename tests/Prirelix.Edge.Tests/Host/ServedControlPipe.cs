@@ -6,18 +6,18 @@ namespace Prirelix.Edge.Tests.Host;
 
 /// <summary>
 /// Serves a service dispatcher chain on a pipe the way ControlPipeConnectionHandler does once it
-/// knows the caller's capability (which it cannot resolve on Linux): one connection at a time,
-/// any number of requests per connection. Disposing it takes the pipe away.
+/// knows the caller's capability (which it cannot resolve on Linux; here always Viewer): one
+/// connection at a time, any number of requests per connection. Disposing it takes the pipe away.
 /// </summary>
 internal sealed class ServedControlPipe : IAsyncDisposable
 {
     private readonly CancellationTokenSource stopping = new();
     private readonly Task serving;
 
-    internal ServedControlPipe(string pipeName, IControlRequestDispatcher dispatcher, ControlPipeClientCapability capability = ControlPipeClientCapability.Viewer) =>
-        serving = Task.Run(() => ServeAsync(pipeName, dispatcher, capability, stopping.Token));
+    internal ServedControlPipe(string pipeName, IControlRequestDispatcher dispatcher) =>
+        serving = Task.Run(() => ServeAsync(pipeName, dispatcher, stopping.Token));
 
-    private static async Task ServeAsync(string pipeName, IControlRequestDispatcher dispatcher, ControlPipeClientCapability capability, CancellationToken cancellationToken)
+    private static async Task ServeAsync(string pipeName, IControlRequestDispatcher dispatcher, CancellationToken cancellationToken)
     {
         while (true)
         {
@@ -27,7 +27,7 @@ internal sealed class ServedControlPipe : IAsyncDisposable
             {
                 while (await ControlFrameCodec.ReadRequestAsync(server, cancellationToken) is { } request)
                 {
-                    var response = await dispatcher.DispatchAsync(request, capability, cancellationToken);
+                    var response = await dispatcher.DispatchAsync(request, ControlPipeClientCapability.Viewer, cancellationToken);
                     await ControlFrameCodec.WriteResponseAsync(server, response, cancellationToken);
                 }
             }

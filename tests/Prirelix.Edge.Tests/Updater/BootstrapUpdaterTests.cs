@@ -1,8 +1,9 @@
-using System.IO.Pipes;
-using System.Text.Json;
 using Microsoft.Extensions.Hosting;
-using Prirelix.Edge.Contracts.Control;
+using Prirelix.Edge.Contracts.Runtime;
+using Prirelix.Edge.Service.ControlPipe;
+using Prirelix.Edge.Service.ControlPipe.StatusEvents;
 using Prirelix.Edge.Service.Updates;
+using Prirelix.Edge.Tests.Host;
 using Prirelix.Edge.Updater;
 
 namespace Prirelix.Edge.Tests.Updater;
@@ -169,46 +170,27 @@ public sealed class NamedPipeBootstrapServiceReadinessProbeTests
     [Fact]
     public async Task ProbeReturnsOnceTheServiceStartsAndReportsTheExpectedVersion()
     {
-        using var stop = new CancellationTokenSource();
-        var server = Task.Run(() => ServeStatusAsync("2.0.0", startDelay: TimeSpan.FromMilliseconds(300), stop.Token));
+        var probe = Task.Run(() => new NamedPipeBootstrapServiceReadinessProbe(pipeName).WaitForReady("2.0.0", TimeSpan.FromSeconds(10)));
+        await Task.Delay(300);
 
-        new NamedPipeBootstrapServiceReadinessProbe(pipeName).WaitForReady("2.0.0", TimeSpan.FromSeconds(10));
-
-        stop.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server);
+        await using (ServeService("2.0.0"))
+        {
+            await probe;
+        }
     }
 
     [Fact]
     public async Task ProbeTimesOutWhileTheServiceReportsAnotherVersion()
     {
-        using var stop = new CancellationTokenSource();
-        var server = Task.Run(() => ServeStatusAsync("1.0.0", TimeSpan.Zero, stop.Token));
+        await using var service = ServeService("1.0.0");
 
         Assert.Throws<TimeoutException>(() =>
             new NamedPipeBootstrapServiceReadinessProbe(pipeName).WaitForReady("2.0.0", TimeSpan.FromSeconds(1)));
-
-        stop.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server);
     }
 
-    /// <summary>Answers runtime.status.get the way the service does, one request per connection.</summary>
-    private async Task ServeStatusAsync(string componentVersion, TimeSpan startDelay, CancellationToken cancellationToken)
-    {
-        await Task.Delay(startDelay, cancellationToken);
-        while (true)
-        {
-            await using var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            await server.WaitForConnectionAsync(cancellationToken);
-            // A probe whose time ran out while connecting closes without asking.
-            if (await ControlFrameCodec.ReadRequestAsync(server, cancellationToken) is not { } request)
-            {
-                continue;
-            }
-
-            Assert.Equal(ControlOperations.RuntimeStatusGet, request.Operation);
-            var build = new RuntimeBuildInfoV1("Prirelix Edge", "Prirelix.Edge.Service", componentVersion, new string('a', 40), "2026-01-01T00:00:00.0000000Z", ".NET 10");
-            var payload = JsonSerializer.SerializeToElement(new RuntimeStatusPayloadV1(1, "2026-01-01T00:00:00Z", "Healthy", 0, build), JsonSerializerOptions.Strict);
-            await ControlFrameCodec.WriteResponseAsync(server, new ControlResponseEnvelope(1, request.RequestId, true, payload, null), cancellationToken);
-        }
-    }
+    /// <summary>The service's own runtime.status.get answer for a build of the given version.</summary>
+    private ServedControlPipe ServeService(string componentVersion) => new(pipeName, new StatusEventsControlRequestDispatcher(
+        new BuildMetadataEdgeRuntimeStatusProvider(
+            new BuildMetadata("Prirelix Edge", "Prirelix.Edge.Service", componentVersion, new string('a', 40), DateTimeOffset.UnixEpoch, ".NET 10")),
+        new UnimplementedControlRequestDispatcher()));
 }
