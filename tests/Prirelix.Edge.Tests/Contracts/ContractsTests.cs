@@ -61,15 +61,24 @@ public sealed class ControlFrameTests
     }
 }
 
+/// <summary>
+/// Keeps each line a structured logger writes; a served pipe writes from another thread.
+/// </summary>
+internal sealed class MemorySink : IStructuredLogSink
+{
+    internal readonly List<string> Lines = [];
+
+    public void Write(StructuredLogRecord record, ReadOnlyMemory<byte> utf8JsonLine)
+    {
+        lock (Lines)
+        {
+            Lines.Add(Encoding.UTF8.GetString(utf8JsonLine.Span));
+        }
+    }
+}
+
 public sealed class StructuredLogTests
 {
-    private sealed class MemorySink : IStructuredLogSink
-    {
-        public List<byte[]> Lines { get; } = [];
-
-        public void Write(StructuredLogRecord record, ReadOnlyMemory<byte> utf8JsonLine) => Lines.Add(utf8JsonLine.ToArray());
-    }
-
     private static BuildMetadata Metadata(string component) =>
         new("Prirelix Edge", component, "1.2.3", new string('a', 40), DateTimeOffset.UnixEpoch, "net10.0");
 
@@ -90,7 +99,7 @@ public sealed class StructuredLogTests
         var record = logger.Write(Event("release-7"));
 
         var line = Assert.Single(sink.Lines);
-        Assert.Equal((byte)'\n', line[^1]);
+        Assert.EndsWith("\n", line);
         using var json = JsonDocument.Parse(line);
         Assert.Equal("Prirelix.Edge.Service", json.RootElement.GetProperty("service").GetString());
         Assert.Equal("release-7", json.RootElement.GetProperty("release_id").GetString());

@@ -12,6 +12,7 @@ using Prirelix.Edge.Service.ControlPipe.RuntimeOperations;
 using Prirelix.Edge.Service.ControlPipe.StatusEvents;
 using Prirelix.Edge.Service.Hosting;
 using Prirelix.Edge.Service.Supervision.Runtime;
+using Prirelix.Edge.Tests.Contracts;
 
 namespace Prirelix.Edge.Tests.Host;
 
@@ -35,19 +36,6 @@ public sealed class HostShellTests : IDisposable
 
         public EdgeRuntimeStatusSnapshot GetSnapshot() =>
             new(Build, DateTimeOffset.UtcNow, 1, false, [new EdgeModuleStatusSnapshot("pos-edge", true, State)]);
-    }
-
-    private sealed class MemorySink : IStructuredLogSink
-    {
-        internal readonly List<string> Lines = [];
-
-        public void Write(StructuredLogRecord record, ReadOnlyMemory<byte> utf8JsonLine)
-        {
-            lock (Lines)
-            {
-                Lines.Add(System.Text.Encoding.UTF8.GetString(utf8JsonLine.Span));
-            }
-        }
     }
 
     /// <summary>
