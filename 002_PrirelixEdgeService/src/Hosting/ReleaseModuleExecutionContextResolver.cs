@@ -26,15 +26,6 @@ internal sealed class ReleaseModuleExecutionContextResolver : ITrustedModuleExec
     public bool TryResolve(WindowsModuleV1 module, out TrustedModuleExecutionContext context)
     {
         ArgumentNullException.ThrowIfNull(module);
-        if (!string.Equals(
-                module.WorkingDirectory,
-                WindowsModulePoliciesV1.DataRootWorkingDirectory,
-                StringComparison.Ordinal))
-        {
-            context = null!;
-            return false;
-        }
-
         // The contract keeps the entrypoint a relative path of plain segments inside the
         // release, written with forward slashes.
         string executablePath = Path.GetFullPath(Path.Combine(
