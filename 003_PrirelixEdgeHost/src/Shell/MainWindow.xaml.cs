@@ -52,7 +52,6 @@ public partial class MainWindow : Window
         displayMode = mode;
         // Restored first, so a borderless window maximizes over the taskbar.
         WindowState = WindowState.Normal;
-        Topmost = mode == EdgeHostDisplayMode.Kiosk;
         WindowStyle = mode == EdgeHostDisplayMode.Windowed ? WindowStyle.SingleBorderWindow : WindowStyle.None;
         WindowState = mode == EdgeHostDisplayMode.Windowed ? WindowState.Normal : WindowState.Maximized;
     }
