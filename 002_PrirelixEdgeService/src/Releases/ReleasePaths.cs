@@ -10,7 +10,7 @@ namespace Prirelix.Edge.Service.Releases;
 
 internal static class ReleaseDirectoryName
 {
-    private const string StagingPrefix = ".staging-";
+    internal const string StagingPrefix = ".staging-";
 
     /// <summary>
     /// Accepts only the canonical 36-character hyphenated form of a version 7 identifier, with

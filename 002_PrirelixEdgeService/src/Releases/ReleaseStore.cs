@@ -192,7 +192,7 @@ internal sealed class ReleaseStore : IReleaseGarbageCollectionStore, IReleaseDir
         ArgumentException.ThrowIfNullOrWhiteSpace(stagingDirectory);
         var staging = Path.TrimEndingDirectorySeparator(Path.GetFullPath(stagingDirectory));
         if (!string.Equals(Path.GetDirectoryName(staging), releasesDirectory, StringComparison.Ordinal) ||
-            !Path.GetFileName(staging).StartsWith(".staging-", StringComparison.Ordinal))
+            !Path.GetFileName(staging).StartsWith(ReleaseDirectoryName.StagingPrefix, StringComparison.Ordinal))
         {
             throw new ReleaseStoreException(ReleaseStoreFailureReason.PathEscapesStore);
         }
