@@ -73,7 +73,8 @@ public sealed class SupervisionTests
         Assert.Equal(["Restart", "Restart", "CrashStormExceeded"], evidence.Select(entry => entry.GetProperty("decision").GetString()));
         Assert.All(evidence, entry => Assert.Equal("Runtime", entry.GetProperty("phase").GetString()));
         Assert.All(evidence, entry => Assert.Equal(7, entry.GetProperty("exit_code").GetInt32()));
-        // Backoff doubles from the policy's minimum, and each restart comes only after it.
+        // Backoff doubles from the policy's minimum, and each restart comes only after it (less the
+        // system timer's millisecond granularity, which the 10x clock scales to a tenth of a second).
         double[] backoffs = evidence.Take(2).Select(entry => entry.GetProperty("backoff_seconds").GetDouble()).ToArray();
         Assert.Equal([1d, 2d], backoffs);
         DateTimeOffset[] starts = harness.Started.Select(start => start.At).ToArray();
@@ -81,7 +82,7 @@ public sealed class SupervisionTests
         for (int restart = 0; restart < 2; restart++)
         {
             DateTimeOffset detected = evidence[restart].GetProperty("timestamp").GetDateTimeOffset();
-            Assert.True(starts[restart + 1] - detected >= TimeSpan.FromSeconds(backoffs[restart]));
+            Assert.True(starts[restart + 1] - detected >= TimeSpan.FromSeconds(backoffs[restart] - 0.1));
         }
     }
 
