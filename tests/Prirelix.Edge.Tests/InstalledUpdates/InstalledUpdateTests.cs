@@ -36,7 +36,7 @@ public sealed class InstalledUpdateTests : IDisposable
     public InstalledUpdateTests()
     {
         paths = MachineDataPaths.Create(root);
-        foreach (var directory in paths.Directories) Directory.CreateDirectory(directory);
+        MachineDataProvisioning.Execute(paths);
         var store = new ReleaseStore(paths.ReleasesDirectory);
         foreach (var id in new[] { ReleaseA, ReleaseB }) Stage(store, id);
         state = new ReleaseStateStore(paths.ActiveReleaseStatePath, paths.PreviousReleaseStatePath);

@@ -27,7 +27,7 @@ public sealed class RemoteUpdateTests : IDisposable
     public RemoteUpdateTests()
     {
         paths = MachineDataPaths.Create(root);
-        foreach (var directory in paths.Directories) Directory.CreateDirectory(directory);
+        MachineDataProvisioning.Execute(paths);
         File.WriteAllText(RemoteUpdateClient.TrustedKeyPath(paths), key.ExportSubjectPublicKeyInfoPem());
         new LocalInstallerHandoff(paths).ConfigureRemoteScope(new RemoteUpdateScope("deployment-1", "node-1"));
     }

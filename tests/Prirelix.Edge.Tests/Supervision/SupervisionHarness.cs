@@ -39,10 +39,7 @@ internal sealed class SupervisionHarness : IWindowsProcessNativeApi, IWindowsJob
         Paths = MachineDataPaths.Create(Path.Combine(root, "data"));
         // Provisioning creates the data tree on a machine; the modules' working directory is its
         // root.
-        foreach (string directory in Paths.Directories)
-        {
-            Directory.CreateDirectory(directory);
-        }
+        MachineDataProvisioning.Execute(Paths);
 
         Registry = ModuleRegistry.Create(new WindowsModuleSetV1(1, modules.Select(item => item.Module).ToArray()));
         resolver = new AdapterSessionExecutionContextResolver(
