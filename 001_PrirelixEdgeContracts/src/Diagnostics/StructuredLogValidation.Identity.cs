@@ -23,14 +23,7 @@ internal static partial class StructuredLogValidation
         {
             return false;
         }
-        try
-        {
-            resolved = "sha256:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
-            return true;
-        }
-        catch (Exception exception) when (!IsFatal(exception))
-        {
-            return false;
-        }
+        resolved = "sha256:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
+        return true;
     }
 }

@@ -1,4 +1,5 @@
 using Prirelix.Edge.Contracts.Releases;
+using Prirelix.Edge.Service.Diagnostics;
 using Prirelix.Edge.Service.Releases;
 using Prirelix.Edge.Service.Supervision;
 using Prirelix.Edge.Service.Supervision.CrashEvidence;

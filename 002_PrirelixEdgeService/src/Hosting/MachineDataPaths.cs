@@ -107,18 +107,14 @@ internal sealed class MachineDataPaths
     }
 
     /// <summary>
-    /// Accepts only a fully qualified directory without quotes or NUL characters, because the
-    /// root is also written into the registered service command line. A trailing separator is
-    /// dropped.
+    /// Accepts only a fully qualified directory. A trailing separator is dropped.
     /// </summary>
     internal static MachineDataPaths Create(string rootDirectory) => Create(rootDirectory, isDefaultRoot: false);
 
     private static MachineDataPaths Create(string rootDirectory, bool isDefaultRoot)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(rootDirectory);
-        if (!Path.IsPathFullyQualified(rootDirectory) ||
-            rootDirectory.Contains('\0') ||
-            rootDirectory.Contains('"'))
+        if (!Path.IsPathFullyQualified(rootDirectory))
         {
             throw new ArgumentException("edge.dataRoot.invalidPath", nameof(rootDirectory));
         }

@@ -84,11 +84,6 @@ internal static class WindowsServiceManagement
     private static void Install(string executablePath, MachineDataPaths paths)
     {
         var fullPath = Path.GetFullPath(executablePath);
-        if (!File.Exists(fullPath))
-        {
-            throw new FileNotFoundException("EDGE Service executable was not found.", fullPath);
-        }
-
         var commandLine = new ProcessStartInfo(fullPath);
         if (!paths.IsDefaultRoot)
         {

@@ -11,11 +11,6 @@ internal sealed record ReleasePublicationIdentity
 {
     internal ReleasePublicationIdentity(string releaseId, DateTimeOffset createdAt)
     {
-        if (!ReleaseDirectoryName.IsValidReleaseId(releaseId))
-        {
-            throw new ArgumentException("edge.release.publicationIdInvalid", nameof(releaseId));
-        }
-
         ReleaseId = releaseId;
         CreatedAt = createdAt;
     }

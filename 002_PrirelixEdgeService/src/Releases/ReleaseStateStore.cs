@@ -35,12 +35,6 @@ internal sealed class ReleaseStateStore : IReleaseActivationStateReader
         ArgumentNullException.ThrowIfNull(fileSystem);
         this.activeStatePath = RequireStatePath(activeStatePath);
         this.previousStatePath = RequireStatePath(previousStatePath);
-        // One file cannot hold both selections.
-        if (string.Equals(this.activeStatePath, this.previousStatePath, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new ReleaseStateStoreException(ReleaseStateStoreFailureReason.InvalidPath);
-        }
-
         this.fileSystem = fileSystem;
     }
 

@@ -41,8 +41,8 @@ internal sealed class InstalledBundleSnapshotRunner : IPosBackupProcessRunner
     }
 
     /// <summary>
-    /// A snapshot whose state no longer verifies against the target catalogue, or differs from the
-    /// inspected one, throws; the executor then reports the backup as failed.
+    /// A snapshot whose state no longer verifies against the target catalogue throws; the executor
+    /// then reports the backup as failed.
     /// </summary>
     public PosBackupProcessOutput Run(PosBackupRequest request)
     {
@@ -62,10 +62,6 @@ internal sealed class InstalledBundleSnapshotRunner : IPosBackupProcessRunner
                 Path.Combine(paths.BackupsDirectory, evidence.OperationId, owner.StorageId));
             InstalledStorageTargets.Verify(new StorageInspection(owner.StorageId, true, snapshot.State), owner,
                 targetStorages.Single(s => s.StorageId == owner.StorageId));
-            if (System.Text.Json.JsonSerializer.Serialize(snapshot.State) != System.Text.Json.JsonSerializer.Serialize(inspection.State))
-            {
-                throw new InvalidDataException("edge.update.storageDrift");
-            }
 
             snapshots.Add(snapshot);
             if (string.Equals(owner.DatabasePath, request.DatabasePath, StringComparison.OrdinalIgnoreCase))

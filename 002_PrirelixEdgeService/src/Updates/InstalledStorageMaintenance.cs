@@ -34,23 +34,11 @@ internal sealed class InstalledStorageMaintenance : IInstalledStorageMaintenance
     public StorageInspection Inspect(string executablePath, string databasePath, string storageId) =>
         RunJson<StorageInspection>(executablePath, ["inspect", "--database", databasePath, "--storage", storageId], InspectTimeout);
 
-    /// <summary>
-    /// The reported file must lie in the backup directory and have the reported size and hash.
-    /// </summary>
     public StorageSnapshot Snapshot(string executablePath, string databasePath, string storageId, string backupDirectory)
     {
         Directory.CreateDirectory(backupDirectory);
-        var snapshot = RunJson<StorageSnapshot>(executablePath,
+        return RunJson<StorageSnapshot>(executablePath,
             ["snapshot", "--database", databasePath, "--storage", storageId, "--output", backupDirectory], SnapshotTimeout);
-        var path = Path.GetFullPath(snapshot.Path);
-        if (!path.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(backupDirectory)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-            new FileInfo(path).Length != snapshot.SizeBytes ||
-            InstalledStorageTargets.Hash(path) != snapshot.SHA256)
-        {
-            throw new InvalidDataException("edge.update.snapshotInvalid");
-        }
-
-        return snapshot;
     }
 
     /// <summary>

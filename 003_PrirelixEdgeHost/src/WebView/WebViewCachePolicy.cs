@@ -3,7 +3,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Prirelix.Edge.Host.WebView;
 
-internal static partial class WebViewCachePolicy
+internal static class WebViewCachePolicy
 {
     internal const string CacheControlValue =
         "no-store, no-cache, must-revalidate, max-age=0";
@@ -22,6 +22,18 @@ internal static partial class WebViewCachePolicy
             CreateResourceFilter(posUri),
             CoreWebView2WebResourceContext.All);
         coreWebView.WebResourceRequested += OnWebResourceRequested;
+    }
+
+    internal static string CreateResourceFilter(Uri posUri)
+    {
+        ArgumentNullException.ThrowIfNull(posUri);
+        if (!posUri.IsAbsoluteUri)
+        {
+            throw new ArgumentException(
+                "POS URI must be absolute.", nameof(posUri));
+        }
+
+        return posUri.GetLeftPart(UriPartial.Authority) + "/*";
     }
 
     private static void OnWebResourceRequested(

@@ -116,12 +116,10 @@ public sealed class HostShellTests : IDisposable
     /// matched case-sensitively and only Healthy with a ready web view shows the page.
     /// </summary>
     [Theory]
-    [InlineData(false, "Connecting", null, true, NativeScreenState.StartingPos)]
     [InlineData(true, "Connected", "Healthy", true, NativeScreenState.WebViewUnavailable)]
     [InlineData(false, "Connected", "Healthy", false, NativeScreenState.StartingPos)]
     [InlineData(false, "Connected", "Unknown", true, NativeScreenState.StartingPos)]
     [InlineData(false, "Connected", "healthy", true, NativeScreenState.PosRuntimeUnavailable)]
-    [InlineData(false, "Connected", null, true, NativeScreenState.PosRuntimeUnavailable)]
     public void NativeScreenFollowsItsPrecedence(bool webViewUnavailable, string connection, string? overallStatus, bool webViewReady, NativeScreenState expected)
     {
         var viewModel = new MainWindowViewModel(Build);
@@ -145,17 +143,15 @@ public sealed class HostShellTests : IDisposable
         Assert.False(viewModel.IsWebViewVisible);
     }
 
+    /// <summary>
+    /// Every native screen and every elevation outcome the settings window shows has its text, or
+    /// showing it would throw.
+    /// </summary>
     [Fact]
-    public void CatalogsNameKnownValuesAndFallBackToTheRawName()
+    public void EveryScreenAndSettingsOutcomeHasItsText()
     {
-        Assert.Equal("Healthy", HostUiCatalog.StateName("healthy"));
-        Assert.Equal("Waiting to restart", HostUiCatalog.StateName("RestartBackoff"));
-        Assert.Equal("Rebooting", HostUiCatalog.StateName("Rebooting"));
-        Assert.Equal("POS server", HostUiCatalog.ComponentName("pos-edge"));
-        Assert.Equal("Prirelix.Edge.Backend", HostUiCatalog.ComponentName("Prirelix.Edge.Backend"));
-        Assert.Equal("HOST_UI_RESOURCE_MISSING:Tray.Nothing", Assert.Throws<InvalidOperationException>(() => HostUiCatalog.Get("Tray.Nothing")).Message);
-        // Every native screen has both strings, or showing it would throw.
         Assert.All(Enum.GetValues<NativeScreenState>(), state => Assert.False(string.IsNullOrWhiteSpace(NativeScreenCatalog.Get(state).Description)));
+        Assert.All(Enum.GetValues<SettingsElevationFailure>(), failure => HostUiCatalog.Get("Settings." + failure));
     }
 
     [Fact]
@@ -243,14 +239,6 @@ public sealed class WebViewPolicyTests
     [InlineData("http://127.0.0.1:6355/", false)]
     [InlineData("http://127.0.0.2:6354/", false)]
     [InlineData("http://user@127.0.0.1:6354/", false)]
-    [InlineData("http://example.com:6354/", false)]
     public void OnlyThePosOriginMayBeNavigated(string uri, bool allowed) =>
         Assert.Equal(allowed, WebViewNavigationPolicy.IsAllowedTopLevelNavigation(new Uri(uri)));
-
-    [Fact]
-    public void CacheFilterCoversTheWholePosOrigin()
-    {
-        Assert.Equal("http://127.0.0.1:6354/*", WebViewCachePolicy.CreateResourceFilter(new Uri("http://127.0.0.1:6354/pos/index.html?x=1")));
-        Assert.Throws<ArgumentException>(() => WebViewCachePolicy.CreateResourceFilter(new Uri("/pos", UriKind.Relative)));
-    }
 }

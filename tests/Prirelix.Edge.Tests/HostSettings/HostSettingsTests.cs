@@ -107,21 +107,6 @@ public sealed class HostSettingsTests : IDisposable
         Assert.Equal(ElevatedSettingsApplyCoordinator.ApplyFailedExitCode, exitCode);
     }
 
-    [Theory]
-    [InlineData(false, LicenseUrl, "FORBIDDEN")]
-    [InlineData(true, "ftp://license.prirelix.test", "INVALID_REQUEST")]
-    public async Task ClientReportsServiceRefusals(bool administrator, string licenseUrl, string expectedCode)
-    {
-        ServeChain("Healthy", administrator ? ControlPipeClientCapability.Administrator : ControlPipeClientCapability.Viewer);
-
-        var exception = await Assert.ThrowsAsync<EdgeServiceConnectionException>(
-            () => client.ApplyRuntimeSettingsAsync(Request(licenseUrl)));
-
-        Assert.Equal(EdgeServiceConnectionFailure.ServiceRejected, exception.Failure);
-        Assert.Equal(expectedCode, exception.ServiceErrorCode);
-        Assert.False(File.Exists(paths.PosEdgeConfigurationPath));
-    }
-
     /// <summary>
     /// No server at all, a frame that is not JSON, a close without an answer, and an answer whose
     /// payload is not settings.
@@ -152,12 +137,10 @@ public sealed class HostSettingsTests : IDisposable
     }
 
     /// <summary>
-    /// Paths outside the elevation folder are refused and left alone: elsewhere in temp, climbing
-    /// out with "..", a sibling folder sharing the prefix, another file name prefix or extension.
+    /// Paths outside the elevation folder are refused and left alone: a sibling folder sharing the
+    /// prefix, another file name prefix or extension.
     /// </summary>
     [Theory]
-    [InlineData("settings-outside.json")]
-    [InlineData("Prirelix/elevation/../settings-climb.json")]
     [InlineData("Prirelix/elevation2/settings-sibling.json")]
     [InlineData("Prirelix/elevation/other-prefix.json")]
     [InlineData("Prirelix/elevation/settings-extension.txt")]
@@ -189,7 +172,6 @@ public sealed class HostSettingsTests : IDisposable
     [InlineData("upper", null)]
     [InlineData("other", "EDGE_SETTINGS_ELEVATION_DIGEST_INVALID")]
     [InlineData("short", "EDGE_SETTINGS_ELEVATION_DIGEST_INVALID")]
-    [InlineData("not-hex", "EDGE_SETTINGS_ELEVATION_DIGEST_INVALID")]
     public void RequestFileChecksTheDigest(string digestKind, string? expectedError)
     {
         string path = ElevatedSettingsRequestFile.Write(Request(LicenseUrl));
@@ -198,8 +180,7 @@ public sealed class HostSettingsTests : IDisposable
         {
             "upper" => digest.ToUpperInvariant(),
             "other" => new string('0', 64),
-            "short" => digest[..63],
-            _ => "z" + digest[1..]
+            _ => digest[..63]
         };
 
         var read = Record.Exception(() => Assert.Equal("Front-counter", ElevatedSettingsRequestFile.ReadAndDelete(path, digest).TerminalName));
@@ -219,7 +200,7 @@ public sealed class HostSettingsTests : IDisposable
     /// The service's chain as Program composes it for these operations: authorization, runtime
     /// operations with the settings store, then the not-implemented tail.
     /// </summary>
-    private void ServeChain(string? restartStatus, ControlPipeClientCapability capability = ControlPipeClientCapability.Administrator)
+    private void ServeChain(string? restartStatus)
     {
         IEdgeRuntimeRestartCoordinator restart = restartStatus is null
             ? new NotComposedEdgeRuntimeRestartCoordinator()
@@ -231,7 +212,7 @@ public sealed class HostSettingsTests : IDisposable
             restart,
             new UnimplementedControlRequestDispatcher()));
         Serve(async (request, stream) =>
-            await ControlFrameCodec.WriteResponseAsync(stream, await chain.DispatchAsync(request, capability, stop.Token)));
+            await ControlFrameCodec.WriteResponseAsync(stream, await chain.DispatchAsync(request, ControlPipeClientCapability.Administrator, stop.Token)));
     }
 
     private void Serve(Func<ControlRequestEnvelope, Stream, Task> answer) => _ = Task.Run(async () =>

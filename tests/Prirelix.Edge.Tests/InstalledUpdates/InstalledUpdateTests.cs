@@ -6,6 +6,7 @@ using Prirelix.Edge.Contracts.Diagnostics;
 using Prirelix.Edge.Contracts.Releases;
 using Prirelix.Edge.Contracts.Runtime;
 using Prirelix.Edge.Service.ControlPipe;
+using Prirelix.Edge.Service.Diagnostics;
 using Prirelix.Edge.Service.Hosting;
 using Prirelix.Edge.Service.Releases;
 using Prirelix.Edge.Service.Supervision;

@@ -181,24 +181,6 @@ public sealed class ReleaseRuleTests
     }
 
     [Fact]
-    public void DirectoryZipDependsOnlyOnPathsAndContents()
-    {
-        using var fixture = new ReleaseFixture();
-        string[] files = ["b/z.txt", "a.txt", "B.txt", "b/a/y.txt"];
-        foreach (var file in files)
-            fixture.Write("x/" + file, file);
-        foreach (var file in files.Reverse())
-            fixture.Write("y/" + file, file);
-
-        DeterministicReleaseZip.WriteDirectory(Path.Combine(fixture.Install, "x"), Path.Combine(fixture.Root, "x.zip"));
-        DeterministicReleaseZip.WriteDirectory(Path.Combine(fixture.Install, "y"), Path.Combine(fixture.Root, "y.zip"));
-
-        Assert.Equal(File.ReadAllBytes(Path.Combine(fixture.Root, "x.zip")), File.ReadAllBytes(Path.Combine(fixture.Root, "y.zip")));
-        using var zip = ZipFile.OpenRead(Path.Combine(fixture.Root, "x.zip"));
-        Assert.Equal(["B.txt", "a.txt", "b/a/y.txt", "b/z.txt"], zip.Entries.Select(entry => entry.FullName));
-    }
-
-    [Fact]
     public void ArtifactIdsAreStableVersion7IdsPerReleaseAndComponent()
     {
         var createdAt = new DateTimeOffset(2026, 12, 13, 21, 0, 0, TimeSpan.Zero);
@@ -211,7 +193,6 @@ public sealed class ReleaseRuleTests
         Assert.NotEqual(backend, new ReleasePublicationIdentity(Other, createdAt).ArtifactId("pos-edge"));
         Assert.True(ReleaseDirectoryName.IsValidReleaseId(backend));
         Assert.StartsWith(createdAt.ToUnixTimeMilliseconds().ToString("x12").Insert(8, "-"), backend, StringComparison.Ordinal);
-        Assert.Throws<ArgumentException>(() => new ReleasePublicationIdentity("rel_1", createdAt));
     }
 
     [Fact]

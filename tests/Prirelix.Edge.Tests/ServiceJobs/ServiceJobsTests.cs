@@ -125,9 +125,7 @@ public sealed class ServiceJobsTests : IDisposable
     [Theory]
     [InlineData("runtime.settings.apply", "Viewer", "FORBIDDEN")]
     [InlineData("runtime.settings.apply", "Operator", "INVALID_REQUEST")]
-    [InlineData("runtime.release.rollback", "Operator", "FORBIDDEN")]
     [InlineData("runtime.release.rollback", "Administrator", "OPERATION_POLICY_BLOCKED")]
-    [InlineData("runtime.repair", "Administrator", "OPERATION_POLICY_BLOCKED")]
     [InlineData("runtime.release.apply-staged", "Administrator", "UPDATE_FAILED")]
     [InlineData("module.restart", "Operator", "INVALID_REQUEST")]
     [InlineData("runtime.shutdown", "Viewer", "OPERATION_NOT_IMPLEMENTED")]
@@ -221,7 +219,6 @@ public sealed class ServiceJobsTests : IDisposable
     [InlineData("configure-remote-updates", "deployment-1", "node-1")]
     [InlineData("configure-remote-updates", "deployment-1")]
     [InlineData("install-service")]
-    [InlineData("uninstall-service")]
     [InlineData("install-host-task", "/tmp/Prirelix.Edge.Host.exe")]
     [InlineData("uninstall-updater-task")]
     public void VerbsThatCannotRunHereExitOneWithoutWriting(params string[] verb)

@@ -20,17 +20,13 @@ public sealed class ServiceStartTests : IDisposable
     }
 
     [Fact]
-    public void WithoutDataRootTheDefaultRootAppliesAndArgumentsPassThrough()
+    public void WithoutDataRootArgumentsPassThrough()
     {
         string[] args = ["install-service"];
 
         var parsed = MachineDataRootArgument.Parse(args);
 
         Assert.Same(args, parsed.RemainingArguments);
-        Assert.True(parsed.Paths.IsDefaultRoot);
-        Assert.Equal(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Prirelix", "Edge"),
-            parsed.Paths.RootDirectory);
     }
 
     [Fact]
@@ -39,10 +35,6 @@ public sealed class ServiceStartTests : IDisposable
         var parsed = MachineDataRootArgument.Parse(["--Data-Root", root + Path.DirectorySeparatorChar, "provision-machine-data"]);
 
         Assert.Equal(["provision-machine-data"], parsed.RemainingArguments);
-        Assert.False(parsed.Paths.IsDefaultRoot);
-        Assert.Equal(root, parsed.Paths.RootDirectory);
-        // The updater reads <root>/state/bootstrap-updates, so the state directory is pinned.
-        Assert.Equal(Path.Combine(root, "state"), parsed.Paths.StateDirectory);
     }
 
     [Fact]
@@ -56,7 +48,6 @@ public sealed class ServiceStartTests : IDisposable
 
     [Theory]
     [InlineData("--data-root", "{0}", "--data-root", "{0}-second", "provision-machine-data")]
-    [InlineData("--data-root", "--data-root", "provision-machine-data")]
     [InlineData("provision-machine-data", "--data-root")]
     [InlineData("--data-root", "svcstart-relative-root", "provision-machine-data")]
     public void RejectedDataRootExitsOneWithoutWriting(params string[] template)

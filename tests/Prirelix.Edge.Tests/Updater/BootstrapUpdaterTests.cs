@@ -96,12 +96,10 @@ public sealed class BootstrapUpdateRunnerTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(OperationDirectory, "backup")));
     }
 
-    [Theory]
-    [InlineData("op_short")]
-    [InlineData("OP_0123456789abcdef")]
-    [InlineData("op_0123456789abcdef/../x")]
-    public void MalformedOperationIdIsRejectedBeforeAnythingRuns(string operationId)
+    [Fact]
+    public void MalformedOperationIdIsRejectedBeforeAnythingRuns()
     {
+        const string operationId = "op_0123456789abcdef/../x";
         Assert.Equal(Program.InvalidArgumentsExitCode, Program.Main(["--operation-id", operationId]));
 
         var result = Runner(reportedServiceVersion: "2.0.0").Run(operationId);

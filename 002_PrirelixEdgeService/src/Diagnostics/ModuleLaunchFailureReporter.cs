@@ -2,7 +2,7 @@ using Prirelix.Edge.Contracts.Diagnostics;
 using Prirelix.Edge.Service.Supervision.Orchestration;
 using Prirelix.Edge.Service.Supervision.ProcessLaunch;
 
-namespace Prirelix.Edge.Service.Hosting;
+namespace Prirelix.Edge.Service.Diagnostics;
 
 /// <summary>
 /// Logs a module launch failure as an ERROR record naming the module and a stable error code for
