@@ -11,8 +11,9 @@
 # Applied migrations are the rows of the marker table mh_pos_db_migrations(version, checksum, policy);
 # the catalogue is the migration-info.json beside the tool (the release layout puts it there).
 #
-# Use: copy or link this file under the tool's name next to the module (and, for the control-pipe
-# apply, next to the service as Prirelix.Edge.Backend.SqliteMaintenance.exe) and make it executable.
+# Use: copy this file under the tool's name into the install tree's Prirelix.Edge.Service/, once per
+# module (the release build packs each next to its module; the control-pipe apply looks for
+# Prirelix.Edge.Backend.SqliteMaintenance.exe next to the service) and make it executable.
 import argparse
 import datetime
 import hashlib
