@@ -63,11 +63,12 @@ internal sealed class BootstrapUpdateFileSystem : IBootstrapUpdateFileSystem
         }
 
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rawRoot));
-        var currentUserDataRootSuffix = Path.Combine("AppData", "Roaming", "Prirelix", "Edge");
-        // The normalised root must end in "\AppData\Roaming\Prirelix\Edge", compared
-        // case-insensitively; a value such as "C:\Users\x\AppData\Roaming\Prirelix\Edge\" passes
-        // once its trailing separator is trimmed.
-        if (!root.EndsWith(Path.DirectorySeparatorChar + currentUserDataRootSuffix, StringComparison.OrdinalIgnoreCase))
+        var currentUserDataRoot = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Prirelix", "Edge");
+        // The normalised root must be this account's own roaming "Prirelix\Edge" folder, compared
+        // case-insensitively: the updater runs as SYSTEM, like the service whose data root that is,
+        // so another user's profile folder never passes; a trailing separator is trimmed first.
+        if (!string.Equals(root, currentUserDataRoot, StringComparison.OrdinalIgnoreCase))
         {
             throw new BootstrapUpdateException(BootstrapUpdateFailureReason.InvalidPlan);
         }

@@ -133,14 +133,15 @@ internal sealed class FrontendDiagnosticsControlRequestDispatcher : IControlRequ
     }
 
     /// <summary>
-    /// A number outside the Int32 range or with a fraction makes GetInt32 throw FormatException,
-    /// which the JsonException catch in IsValidEnvelope does not handle.
+    /// A number outside the Int32 range or with a fraction is not the expected value, so it fails
+    /// the check instead of throwing.
     /// </summary>
     private static bool HasInt(JsonElement root, string name, int expected)
     {
         return root.TryGetProperty(name, out JsonElement value)
             && value.ValueKind == JsonValueKind.Number
-            && value.GetInt32() == expected;
+            && value.TryGetInt32(out int actual)
+            && actual == expected;
     }
 
     private static bool HasString(

@@ -187,9 +187,9 @@ internal sealed class ArtifactArchiveExtractor
             plans.Add(new ArchiveEntryPlan(entry, canonicalPath, destinationPath, isDirectory));
         }
 
-        // A file may not also be a parent of another file, e.g. "x" and "x/y.txt"; otherwise the
-        // folder creation for "x/y.txt" would fail partway through extraction.
-        foreach (string filePath in filePaths)
+        // A file may not also be a parent of another entry, e.g. "x" and "x/y.txt" or "x/y/";
+        // otherwise the folder creation for "x/y.txt" would fail partway through extraction.
+        foreach (string filePath in seenPaths)
         {
             foreach (string parent in EnumerateParents(filePath))
             {
@@ -328,6 +328,14 @@ internal sealed class ArtifactArchiveExtractor
             TryDelete(temporaryPath);
             throw;
         }
+        catch (InvalidDataException exception)
+        {
+            // Corrupt entry data is a bad archive, as ExtractAsync maps it.
+            TryDelete(temporaryPath);
+            throw new ArtifactArchiveExtractionException(
+                ArtifactArchiveExtractionFailureReason.InvalidArchive,
+                exception);
+        }
         catch (Exception exception) when (!IsFatal(exception))
         {
             TryDelete(temporaryPath);
@@ -382,10 +390,10 @@ internal sealed class ArtifactArchiveExtractor
             || segment == ".."
             || segment.EndsWith(' ')
             || segment.EndsWith('.')
-            || segment.Equals("CON", StringComparison.OrdinalIgnoreCase)
-            || segment.Equals("PRN", StringComparison.OrdinalIgnoreCase)
-            || segment.Equals("AUX", StringComparison.OrdinalIgnoreCase)
-            || segment.Equals("NUL", StringComparison.OrdinalIgnoreCase))
+            || segment.Split('.', 2)[0].Equals("CON", StringComparison.OrdinalIgnoreCase)
+            || segment.Split('.', 2)[0].Equals("PRN", StringComparison.OrdinalIgnoreCase)
+            || segment.Split('.', 2)[0].Equals("AUX", StringComparison.OrdinalIgnoreCase)
+            || segment.Split('.', 2)[0].Equals("NUL", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

@@ -97,7 +97,7 @@ internal sealed class ArtifactDownloadCache
                 temporaryPath,
                 expectedDigest,
                 cancellationToken).ConfigureAwait(false);
-            CommitTemporaryFile(temporaryPath, targetPath);
+            CommitTemporaryFile(temporaryPath, targetPath, artifact.SizeBytes, expectedDigest);
             return targetPath;
         }
         catch
@@ -214,11 +214,16 @@ internal sealed class ArtifactDownloadCache
         }
     }
 
-    private static void CommitTemporaryFile(string temporaryPath, string targetPath)
+    private static void CommitTemporaryFile(
+        string temporaryPath,
+        string targetPath,
+        long expectedSize,
+        byte[] expectedDigest)
     {
-        // If another call already committed the target, that file is kept and this copy is
-        // discarded.
-        if (File.Exists(targetPath))
+        // If another call already committed a verified target, that file is kept and this copy is
+        // discarded; a target that fails verification, such as a stale file whose delete failed,
+        // is replaced by this verified copy.
+        if (TryReuseVerifiedFile(targetPath, expectedSize, expectedDigest))
         {
             TryDeleteFile(temporaryPath);
             return;
@@ -226,9 +231,9 @@ internal sealed class ArtifactDownloadCache
 
         try
         {
-            File.Move(temporaryPath, targetPath);
+            File.Move(temporaryPath, targetPath, overwrite: true);
         }
-        catch (IOException) when (File.Exists(targetPath))
+        catch (IOException) when (TryReuseVerifiedFile(targetPath, expectedSize, expectedDigest))
         {
             TryDeleteFile(temporaryPath);
         }

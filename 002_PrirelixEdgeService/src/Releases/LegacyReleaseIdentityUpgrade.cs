@@ -44,7 +44,8 @@ internal sealed class LegacyReleaseIdentityUpgrade
 
             // A mix of current and legacy ids is fine, but any id that fits neither form stops the
             // upgrade before anything is copied.
-            if (states.Any(item => !LegacyReleaseIdentity.IsValid(item.State.ReleaseId)))
+            if (states.Any(item => !LegacyReleaseIdentity.IsValid(item.State.ReleaseId) &&
+                                   !ReleaseDirectoryName.IsValidReleaseId(item.State.ReleaseId)))
             {
                 throw new LegacyReleaseIdentityUpgradeException();
             }

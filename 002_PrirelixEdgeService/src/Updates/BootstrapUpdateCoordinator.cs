@@ -71,9 +71,10 @@ internal sealed class BootstrapUpdateCoordinator
         var plan = JsonSerializer.Deserialize<BootstrapUpdatePlanWire>(File.ReadAllBytes(Path.Combine(final, "bootstrap-update.json")), JsonSerializerOptions.Strict) ?? throw new InvalidDataException("edge.bootstrap.planInvalid");
         if (OperatingSystem.IsWindows()) LocalInstallerHandoff.VerifyProtectedPayloadTree(final);
         // A resume proceeds only when the stored plan matches the new request field for field. The
-        // file sets are compared after an ordinal sort, so request order does not matter but
-        // letter case and separators do.
-        if (plan.SchemaVersion != 1 || plan.StopTimeout != request.StopTimeout || plan.ReadinessTimeout != request.ReadinessTimeout || plan.OperationId != request.OperationId || plan.ServiceName != "Prirelix.Edge.Service" || plan.ExpectedServiceVersion != request.ExpectedServiceVersion || plan.ExpectedRollbackServiceVersion != request.ExpectedRollbackServiceVersion || plan.Files.Count != request.Files.Count || !plan.Files.Select(static f => f.RelativePath).Order(StringComparer.Ordinal).SequenceEqual(request.Files.Order(StringComparer.Ordinal))) throw new InvalidDataException("edge.bootstrap.planInvalid");
+        // file sets are compared after an ordinal sort, with the request's separators written as
+        // '/' as the plan stores them, so request order and separators do not matter but letter
+        // case does.
+        if (plan.SchemaVersion != 1 || plan.StopTimeout != request.StopTimeout || plan.ReadinessTimeout != request.ReadinessTimeout || plan.OperationId != request.OperationId || plan.ServiceName != "Prirelix.Edge.Service" || plan.ExpectedServiceVersion != request.ExpectedServiceVersion || plan.ExpectedRollbackServiceVersion != request.ExpectedRollbackServiceVersion || plan.Files.Count != request.Files.Count || !plan.Files.Select(static f => f.RelativePath).Order(StringComparer.Ordinal).SequenceEqual(request.Files.Select(static f => f.Replace('\\', '/')).Order(StringComparer.Ordinal))) throw new InvalidDataException("edge.bootstrap.planInvalid");
         foreach (var expected in plan.Files)
         {
             ValidateRelativeBootstrapPath(expected.RelativePath); var source = ResolveContained(request.VerifiedPayloadDirectory, expected.RelativePath); var destination = ResolveContained(Path.Combine(final, "payload"), expected.RelativePath);

@@ -167,18 +167,26 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
                     request.RawModuleSet,
                     cancellationToken).ConfigureAwait(false);
                 // The proof binds the release id, the manifest hash and the module set hash
-                // together. Editing either JSON file after staging makes Verify fail on load.
+                // together, the manifest hash lowercased as the load recomputes it. Editing either
+                // JSON file after staging makes Verify fail on load.
                 await File.WriteAllBytesAsync(
                     Path.Combine(stagingDirectory, "release-verification.dpapi"),
                     verificationProof.Protect(
                         manifestDocument.Manifest.ReleaseId,
-                        request.ExpectedManifestSha256,
+                        request.ExpectedManifestSha256.ToLowerInvariant(),
                         ComputeSha256(request.RawModuleSet)),
                     cancellationToken).ConfigureAwait(false);
                 // Clearing the path right after the commit keeps the catch block from aborting a
                 // directory that now belongs to the release store.
                 releaseStore.CommitStaging(manifestDocument.Manifest.ReleaseId, stagingDirectory);
                 stagingDirectory = string.Empty;
+                // The evidence is saved before Staged is journaled, as ApplyStagedCoreAsync does
+                // for a new operation, so the apply below and startup recovery find it.
+                evidenceStore.Save(new UpdateOperationEvidence(
+                    request.Apply.OperationId,
+                    releaseStateStore.LoadActive().State?.ReleaseId ?? string.Empty,
+                    request.Apply.TargetReleaseId,
+                    ClassifyMigration(manifestDocument.Manifest.MigrationPolicy)));
                 Append(request.Apply.OperationId, UpdateOperationState.Staged);
             }
             catch (Exception exception) when (!IsFatal(exception))

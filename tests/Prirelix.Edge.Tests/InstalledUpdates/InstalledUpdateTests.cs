@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -64,6 +65,31 @@ public sealed class InstalledUpdateTests : IDisposable
         Assert.Equal(ReleaseB, state.LoadActive().State!.ReleaseId);
         Assert.Equal(ReleaseA, state.LoadPrevious().State!.ReleaseId);
         Assert.True(File.Exists(Path.Combine(paths.PosEdgeBackupDirectory, "pos.bak")));
+    }
+
+    /// <summary>
+    /// A release handed in with its manifest hash in uppercase hex is downloaded, extracted, staged
+    /// with its evidence and applied under the same operation.
+    /// </summary>
+    [Fact]
+    public async Task StageAndApplyDownloadsStagesAndActivatesTheRelease()
+    {
+        const string releaseC = "0190f3a0-0000-7000-8000-0000000000c0";
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        using (var entry = new StreamWriter(archive.CreateEntry("Prirelix.Edge.Backend.exe").Open()))
+            entry.Write("backend");
+        var artifact = zip.ToArray();
+        var manifest = Manifest(releaseC, LocalInstallerHandoff.Hash(artifact), artifact.Length);
+        readyRelease = releaseC;
+
+        var result = await Coordinator(policy: new TrustedLocalBundleSignaturePolicy()).StageAndApplyAsync(
+            new ProductReleaseStageRequest(manifest, LocalInstallerHandoff.Hash(manifest).ToUpperInvariant(),
+                ReleaseContractJson.SerializeModuleSet(ModuleSet(releaseC)), new ArtifactSource(artifact), Request(releaseC)), default);
+
+        Assert.True(result.Succeeded);
+        Assert.Equal([S.Downloading, S.Verifying, S.Staged, S.Preflight, S.Stopping, S.BackingUp, S.Activating, S.Starting, S.VerifyingReadiness, S.Committing, S.Succeeded], States());
+        Assert.Equal(releaseC, state.LoadActive().State!.ReleaseId);
     }
 
     [Fact]
@@ -176,7 +202,7 @@ public sealed class InstalledUpdateTests : IDisposable
     private AdministrativeUpdateControlRequestDispatcher Dispatcher(ProductionUpdateCoordinator coordinator) =>
         new(coordinator, Target(), tool, new UnimplementedControlRequestDispatcher());
 
-    private ProductionUpdateCoordinator Coordinator(List<FakeModuleProcess>? running = null)
+    private ProductionUpdateCoordinator Coordinator(List<FakeModuleProcess>? running = null, IReleaseManifestSignaturePolicy? policy = null)
     {
         running ??= [];
         ModuleSupervisor Supervisor(string release) => new(
@@ -185,7 +211,7 @@ public sealed class InstalledUpdateTests : IDisposable
             new StructuredLogFactory(new BuildMetadata("Prirelix Edge", "service", "1.0.0", new string('a', 40), DateTimeOffset.UnixEpoch, "net10.0")),
             new NullSink());
         return new ProductionUpdateCoordinator(paths, new ModuleSupervisorRuntime(() => Supervisor(ReleaseA)),
-            new ModuleLaunchFailureReporter(logger), new RejectingReleaseManifestSignaturePolicy(),
+            new ModuleLaunchFailureReporter(logger), policy ?? new RejectingReleaseManifestSignaturePolicy(),
             new ActiveReleaseReadiness(() => state.LoadActive().State?.ReleaseId == readyRelease),
             new PlainProof(), supervisorFactory: Supervisor);
     }
@@ -197,12 +223,15 @@ public sealed class InstalledUpdateTests : IDisposable
         new WindowsModuleHttpHealthV1("http://127.0.0.1:6354/health", 60, 10, 5, 2, 3),
         new WindowsModuleShutdownV1("process-signal", 15), new WindowsModuleRestartV1("on-failure", 1, 30, 5, 300), [], [])]);
 
+    private static byte[] Manifest(string release, string artifactSha256, long artifactSize) =>
+        ReleaseContractJson.SerializeManifest(new ReleaseManifestV1(1, release, "1.0.0", "2026-01-02T03:04:05Z", new string('a', 40),
+            [new ReleaseArtifactV1(ArtifactId(release), "pos-edge", "1.0.0", "windows", "amd64", "application/zip",
+                "local-artifact:pos-edge.zip", artifactSha256, artifactSize, "local-build:unsigned", "local-build:sbom:pos-edge")],
+            new ReleaseCompatibilityV1(), "none"));
+
     private static void Stage(ReleaseStore store, string release)
     {
-        var manifest = ReleaseContractJson.SerializeManifest(new ReleaseManifestV1(1, release, "1.0.0", "2026-01-02T03:04:05Z", new string('a', 40),
-            [new ReleaseArtifactV1(ArtifactId(release), "pos-edge", "1.0.0", "windows", "amd64", "application/zip",
-                "local-artifact:pos-edge.zip", new string('b', 64), 42, "local-build:unsigned", "local-build:sbom:pos-edge")],
-            new ReleaseCompatibilityV1(), "none"));
+        var manifest = Manifest(release, new string('b', 64), 42);
         var modules = ReleaseContractJson.SerializeModuleSet(ModuleSet(release));
         var staging = store.BeginStaging(release);
         File.WriteAllBytes(Path.Combine(staging, "release-manifest.json"), manifest);
@@ -220,6 +249,12 @@ public sealed class InstalledUpdateTests : IDisposable
 
         public bool Verify(ReadOnlySpan<byte> proof, string releaseId, string manifestSha256, string moduleSetSha256) =>
             proof.SequenceEqual(Protect(releaseId, manifestSha256, moduleSetSha256));
+    }
+
+    private sealed class ArtifactSource(byte[] content) : IArtifactContentSource
+    {
+        public Task<Stream> OpenReadAsync(string uri, CancellationToken cancellationToken) =>
+            Task.FromResult<Stream>(new MemoryStream(content));
     }
 
     private sealed class ActiveReleaseReadiness(Func<bool> ready) : IPosCoreReadinessChecker

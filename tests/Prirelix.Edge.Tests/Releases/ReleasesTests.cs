@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
 using Prirelix.Edge.Contracts.Releases;
 using Prirelix.Edge.Service.Hosting;
 using Prirelix.Edge.Service.Releases;
@@ -178,6 +180,30 @@ public sealed class ReleaseRuleTests
         File.WriteAllText(fixture.Paths.ActiveReleaseStatePath, tampered ? saved.Replace(ReleaseFixture.ReleaseId, Other, StringComparison.Ordinal) : saved[..^1]);
 
         Assert.Equal(ReleaseActivationStateLoadOutcome.Corrupt, fixture.State.LoadActive().Outcome);
+    }
+
+    /// <summary>
+    /// Active state naming a current id beside previous state naming a legacy "rel_" id is set
+    /// aside for the identity upgrade, and put back when staging fails.
+    /// </summary>
+    [Fact]
+    public void IdentityUpgradeSetsAsideAMixOfCurrentAndLegacyIds()
+    {
+        using var fixture = new ReleaseFixture();
+        const string legacy = "rel_01933b6e8f007a3c9d2e4f6a8b0c1d2e";
+        foreach (var id in new[] { ReleaseFixture.ReleaseId, legacy })
+            Directory.CreateDirectory(Path.Combine(fixture.Paths.ReleasesDirectory, id));
+        fixture.State.SaveActive(new ReleaseActivationState(ReleaseFixture.ReleaseId, DateTimeOffset.UnixEpoch));
+        var checksum = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes($"1\n{legacy}\n1970-01-01T00:00:00Z\n")));
+        File.WriteAllText(fixture.Paths.PreviousReleaseStatePath,
+            $"{{\"schema_version\":1,\"release_id\":\"{legacy}\",\"activated_at\":\"1970-01-01T00:00:00Z\",\"checksum_sha256\":\"{checksum}\"}}");
+
+        var upgrade = LegacyReleaseIdentityUpgrade.Prepare(fixture.Paths);
+
+        Assert.NotNull(upgrade);
+        Assert.False(File.Exists(fixture.Paths.ActiveReleaseStatePath) || File.Exists(fixture.Paths.PreviousReleaseStatePath));
+        upgrade.RestoreAfterFailure();
+        Assert.Equal(ReleaseFixture.ReleaseId, fixture.State.LoadActive().State!.ReleaseId);
     }
 
     [Fact]

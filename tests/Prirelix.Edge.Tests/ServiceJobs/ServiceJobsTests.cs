@@ -167,14 +167,15 @@ public sealed class ServiceJobsTests : IDisposable
 
     /// <summary>
     /// An accepted envelope leaves one fixed record in the service log, never its text; an envelope
-    /// with a field outside the contract is refused and logs nothing.
+    /// with a field outside the contract or a fractional schema version is refused and logs nothing.
     /// </summary>
     [Theory]
-    [InlineData("", true)]
-    [InlineData(",\"user\":\"x\"", false)]
-    public async Task FrontendDiagnosticIsAcceptedOrRefused(string extraField, bool accepted)
+    [InlineData("1", "", true)]
+    [InlineData("1", ",\"user\":\"x\"", false)]
+    [InlineData("1.5", "", false)]
+    public async Task FrontendDiagnosticIsAcceptedOrRefused(string schemaVersion, string extraField, bool accepted)
     {
-        var envelope = "{\"schemaVersion\":1,\"type\":\"diagnostic\",\"level\":\"warn\",\"eventName\":\"ui.load\",\"source\":\"pos-web\",\"message\":\"card 4111\"" + extraField + "}";
+        var envelope = "{\"schemaVersion\":" + schemaVersion + ",\"type\":\"diagnostic\",\"level\":\"warn\",\"eventName\":\"ui.load\",\"source\":\"pos-web\",\"message\":\"card 4111\"" + extraField + "}";
 
         var response = await SendAsync(
             "runtime.diagnostics.frontend",

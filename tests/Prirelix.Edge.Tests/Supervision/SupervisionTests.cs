@@ -6,6 +6,7 @@ using Prirelix.Edge.Contracts.Releases;
 using Prirelix.Edge.Service.ControlPipe;
 using Prirelix.Edge.Service.ControlPipe.Restart;
 using Prirelix.Edge.Service.Hosting;
+using Prirelix.Edge.Service.Supervision.Health;
 using Prirelix.Edge.Service.Supervision.Orchestration;
 using Prirelix.Edge.Service.Supervision.ProcessLaunch;
 using Prirelix.Edge.Service.Supervision.Runtime;
@@ -144,6 +145,43 @@ public sealed class SupervisionTests
         Assert.Equal(3, harness.Started.Count);
     }
 
+    /// <summary>
+    /// A restart untracks the module and tracks its new process while a poll is still reporting
+    /// the old one's exit; the poll removes only the entry it polled.
+    /// </summary>
+    [Fact]
+    public void PollKeepsAProcessTrackedAgainWhileItRan()
+    {
+        ModuleHealthMonitor monitor = new();
+        ScriptedProcess old = new();
+        monitor.Track("backend", old.Managed());
+        old.OnWaitForExit = () =>
+        {
+            monitor.Untrack("backend");
+            monitor.Track("backend", new ScriptedProcess().Managed());
+        };
+
+        IReadOnlyList<ModuleHealthTransition> transitions = monitor.PollOnce();
+
+        Assert.Equal("backend", Assert.Single(transitions).ModuleId);
+        Assert.Equal(1, monitor.TrackedCount);
+    }
+
+    /// <summary>
+    /// A suspended process that cannot be put in its job is outside kill-on-close, so the
+    /// activator ends it itself.
+    /// </summary>
+    [Fact]
+    public void ProcessThatCannotJoinItsJobIsTerminated()
+    {
+        ScriptedProcess process = new() { FailAssignment = true };
+        SuspendedModuleProcess suspended = new(process, new NativeSuspendedProcessHandles(
+            new SafeKernelHandle(1, ownsHandle: false), new SafeKernelHandle(2, ownsHandle: false), 1, 1));
+
+        Assert.Throws<ModuleProcessLaunchException>(() => new ModuleProcessActivator(process, process).Activate(suspended));
+        Assert.True(process.Terminated);
+    }
+
     private static ValueTask<ControlResponseEnvelope> Dispatch(
         ControlledRestartControlRequestDispatcher dispatcher,
         string operation,
@@ -155,4 +193,46 @@ public sealed class SupervisionTests
 
     private static JsonElement[] Evidence(SupervisionHarness harness) =>
         harness.CrashEvidence().Select(line => JsonDocument.Parse(line).RootElement).ToArray();
+
+    /// <summary>
+    /// A module process that has exited by its first check, after running the test's hook; its job
+    /// assignment fails when asked to.
+    /// </summary>
+    private sealed class ScriptedProcess : IWindowsProcessNativeApi, IWindowsJobNativeApi
+    {
+        internal Action? OnWaitForExit { get; set; }
+
+        internal bool FailAssignment { get; init; }
+
+        internal bool Terminated { get; private set; }
+
+        internal ManagedModuleProcess Managed() =>
+            new(this, this, new SafeKernelHandle(1, ownsHandle: false), 1, ModuleProcessJob.Create(this));
+
+        public bool WaitForExit(SafeKernelHandle processHandle, TimeSpan timeout)
+        {
+            OnWaitForExit?.Invoke();
+            return true;
+        }
+
+        public uint GetExitCode(SafeKernelHandle processHandle) => 7;
+        public void TerminateProcess(SafeKernelHandle processHandle) => Terminated = true;
+        public SafeKernelHandle CreateJobWithKillOnClose() => new(3, ownsHandle: false);
+        public void AssignAndVerify(SafeKernelHandle jobHandle, SafeKernelHandle processHandle)
+        {
+            if (FailAssignment)
+            {
+                throw new WindowsJobNativeException(WindowsJobNativeFailureReason.JobAssignmentFailed, 5);
+            }
+        }
+
+        public void ResumeThread(SafeKernelHandle threadHandle) { }
+        public bool TrySignalProcessGroup(uint processId) => false;
+        public void TerminateJob(SafeKernelHandle jobHandle, uint exitCode) { }
+        public SafeKernelHandle OpenCurrentPrimaryToken() => throw new NotSupportedException();
+        public SafeKernelHandle OpenProcessPrimaryToken(SafeKernelHandle processHandle) => throw new NotSupportedException();
+        public void VerifyToken(SafeKernelHandle tokenHandle, TokenVerificationRequirements requirements) => throw new NotSupportedException();
+        public SafeKernelHandle CreateRestrictedToken(SafeKernelHandle sourceTokenHandle, TokenRestrictionRequest request) => throw new NotSupportedException();
+        public NativeSuspendedProcessHandles CreateSuspendedProcess(SafeKernelHandle tokenHandle, SuspendedProcessCreationRequest request) => throw new NotSupportedException();
+    }
 }

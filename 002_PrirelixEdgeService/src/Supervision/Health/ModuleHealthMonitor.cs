@@ -64,7 +64,7 @@ internal sealed class ModuleHealthMonitor
         }
 
         List<ModuleHealthTransition>? transitions = null;
-        List<string>? removals = null;
+        List<KeyValuePair<string, ManagedModuleProcess>>? removals = null;
 
         foreach ((string moduleId, ManagedModuleProcess process) in snapshot)
         {
@@ -75,7 +75,7 @@ internal sealed class ModuleHealthMonitor
             }
             catch (ObjectDisposedException)
             {
-                (removals ??= []).Add(moduleId);
+                (removals ??= []).Add(new(moduleId, process));
                 continue;
             }
 
@@ -94,18 +94,18 @@ internal sealed class ModuleHealthMonitor
                     ModuleHealthStatus.Exited,
                     health.ExitCode));
 
-            (removals ??= []).Add(moduleId);
+            (removals ??= []).Add(new(moduleId, process));
         }
 
         if (removals is not null)
         {
             lock (trackingLock)
             {
-                foreach (string moduleId in removals)
+                foreach (KeyValuePair<string, ManagedModuleProcess> removal in removals)
                 {
-                    // If a module was untracked and tracked again during the poll, this removes
-                    // its new entry too.
-                    tracked.Remove(moduleId);
+                    // Only the polled entry is removed: a module untracked and tracked again
+                    // during the poll keeps its new process.
+                    ((ICollection<KeyValuePair<string, ManagedModuleProcess>>)tracked).Remove(removal);
                 }
             }
         }

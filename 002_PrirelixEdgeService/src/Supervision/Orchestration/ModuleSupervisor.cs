@@ -257,10 +257,23 @@ internal sealed class ModuleSupervisor : IAsyncDisposable
                 continue;
             }
 
-            if (await startupHealthGate.WaitUntilReadyAsync(
+            bool ready;
+            try
+            {
+                ready = await startupHealthGate.WaitUntilReadyAsync(
                     module,
                     process,
-                    cancellationToken).ConfigureAwait(false))
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A cancelled or failed wait leaves the process untracked, so it is released here
+                // and its kill-on-close job ends it.
+                process.Dispose();
+                throw;
+            }
+
+            if (ready)
             {
                 Track(module.Id, process);
                 _ = stateTracker.TryTransition(module.Id, ModuleRuntimeState.Healthy);

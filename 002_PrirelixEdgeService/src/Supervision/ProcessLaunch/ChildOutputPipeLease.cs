@@ -49,11 +49,12 @@ internal sealed class ChildOutputPipeLease : IDisposable
 
     public void Dispose()
     {
-        // Closing the pipe handles first unblocks a ReadLine that cancellation alone cannot
-        // interrupt.
+        // Cancellation is flagged first, so the read failure the close causes ends the reader
+        // without a marker; closing the pipe handles then unblocks a ReadLine that cancellation
+        // alone cannot interrupt.
+        cancellation.Cancel();
         standardOutput.Dispose();
         standardError.Dispose();
-        cancellation.Cancel();
         try
         {
             // Waits at most 5 seconds for both readers; a null task means Start was never called,

@@ -49,9 +49,10 @@ internal sealed class ModuleProcessActivator
         }
         catch (Exception exception)
         {
-            // The process is not terminated here; disposing the job is expected to end it through
-            // kill-on-close.
-            SuspendedModuleProcess.CleanupOwnedHandles(processNativeApi, handles, terminateProcess: false);
+            // The process is terminated here as well as through the job's kill-on-close, since a
+            // failed assignment leaves it outside the job; a cleanup failure does not replace the
+            // original one.
+            SuspendedModuleProcess.CleanupOwnedHandles(processNativeApi, handles, throwOnFailure: false);
             job.Dispose();
             monitor?.Dispose();
             // Fatal exceptions are rethrown only after cleanup; all others become

@@ -135,7 +135,6 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
         var startInfo = request.CreateStartInfo();
         ValidateStartInfo(startInfo);
         var commandLine = WindowsCommandLine.Create(startInfo);
-        var environment = WindowsEnvironmentBlock.Create(request.Environment);
         NativeSuspendedProcessHandles? ownedHandles = null;
         // Disposal order matters. The attribute list is disposed first, then the pipes. Both are
         // disposed only after creation has returned, because the child inherits copies of the
@@ -148,6 +147,9 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
                        childOutputPipes.StandardErrorWrite
                    ]))
         {
+            // The environment block is created once the pipes and attribute list exist, so a
+            // failure creating those leaves no block behind; the finally below frees it.
+            var environment = WindowsEnvironmentBlock.Create(request.Environment);
             try
             {
                 var startupInfo = new WindowsProcessNativeMethods.NativeStartupInfoEx

@@ -100,24 +100,31 @@ internal sealed class ModuleRestartScheduler : IAsyncDisposable
 
             // One-shot timer: the infinite period means it fires once after the backoff, with the
             // timer already registered under the gate.
-            pendingRestartsByModule[moduleId] = timeProvider.CreateTimer(
-                _ => FireRestart(moduleId, attemptNumber),
+            ITimer? timer = null;
+            timer = timeProvider.CreateTimer(
+                _ => FireRestart(moduleId, attemptNumber, () => timer),
                 null,
                 backoff,
                 Timeout.InfiniteTimeSpan);
+            pendingRestartsByModule[moduleId] = timer;
         }
     }
 
-    private void FireRestart(string moduleId, int attemptNumber)
+    private void FireRestart(string moduleId, int attemptNumber, Func<ITimer?> ownTimer)
     {
         lock (gate)
         {
-            // The entry is removed before the callback so a transition raised during the restart
-            // can schedule a fresh timer.
-            if (pendingRestartsByModule.Remove(moduleId, out var ownTimer))
+            // A timer that a newer schedule or Cancel has already replaced or removed is stale and
+            // restarts nothing. The entry is removed before the callback so a transition raised
+            // during the restart can schedule a fresh timer.
+            if (!pendingRestartsByModule.TryGetValue(moduleId, out var pendingTimer) ||
+                pendingTimer != ownTimer())
             {
-                ownTimer.Dispose();
+                return;
             }
+
+            pendingRestartsByModule.Remove(moduleId);
+            pendingTimer.Dispose();
         }
 
         // Invoked outside the gate so a slow or re-entrant restart cannot block Schedule or
