@@ -76,7 +76,7 @@ internal static class ControlEnvelopeValidator
 
     internal static bool IsSafeIdentifier(string? value)
     {
-        if (string.IsNullOrEmpty(value) || value.Length > 128)
+        if (string.IsNullOrEmpty(value) || value.Length > ControlProtocolV1.MaximumIdentifierLength)
         {
             return false;
         }
@@ -107,7 +107,7 @@ internal static class ControlEnvelopeValidator
     private static void ValidateSchema(int schemaVersion)
     {
         // Only version 1 is accepted; any other number fails as UnsupportedSchemaVersion.
-        if (schemaVersion != 1)
+        if (schemaVersion != ControlProtocolV1.SchemaVersion)
         {
             throw Failure(ControlProtocolFailureReason.UnsupportedSchemaVersion);
         }
@@ -117,7 +117,7 @@ internal static class ControlEnvelopeValidator
     {
         // Error codes are uppercase A-Z first, then A-Z, 0-9 or underscore, at most 128
         // characters; empty is rejected here.
-        if (string.IsNullOrEmpty(value) || value.Length > 128 ||
+        if (string.IsNullOrEmpty(value) || value.Length > ControlProtocolV1.MaximumErrorCodeLength ||
             value[0] is not (>= 'A' and <= 'Z'))
         {
             return false;
@@ -136,7 +136,7 @@ internal static class ControlEnvelopeValidator
     private static bool IsSafeMessageKey(string? value)
     {
         // Message keys allow up to 256 characters and, unlike identifiers, no ':'.
-        if (string.IsNullOrEmpty(value) || value.Length > 256 ||
+        if (string.IsNullOrEmpty(value) || value.Length > ControlProtocolV1.MaximumMessageKeyLength ||
             !IsAsciiLetterOrDigit(value[0]))
         {
             return false;
