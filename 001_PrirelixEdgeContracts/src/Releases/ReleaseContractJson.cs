@@ -94,7 +94,7 @@ public static class ReleaseContractJson
             // Every JSON number in a manifest must be a plain non-negative integer no larger than
             // 9007199254740991 (2^53 - 1), the largest integer a double holds exactly. A token
             // such as 1.0, 1e3, -1 or 007 fails here even when the schema would accept its value.
-            ValidateCanonicalIntegers(payload, 9007199254740991UL);
+            ValidateCanonicalIntegers(payload, ReleaseContractV1.MaximumCanonicalInteger);
             ReleaseContractSchemaValidator.ValidateManifest(document.RootElement);
             return document;
         }

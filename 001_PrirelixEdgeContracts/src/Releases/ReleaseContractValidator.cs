@@ -114,7 +114,7 @@ public static class ReleaseContractValidator
             !IsSemVer(artifact.ComponentVersion) || !Matches(PlatformPattern, artifact.Platform) ||
             !Matches(ArchitecturePattern, artifact.Architecture) ||
             !IsMediaType(artifact.MediaType) || !IsAbsoluteArtifactUri(artifact.Uri) ||
-            !IsLowerHex(artifact.Sha256, 64) || artifact.SizeBytes is <= 0 or > 9007199254740991L ||
+            !IsLowerHex(artifact.Sha256, 64) || artifact.SizeBytes is <= 0 or > ReleaseContractV1.MaximumCanonicalInteger ||
             !IsReference(artifact.SignatureRef) || !IsReference(artifact.SbomRef))
         {
             throw Failure(ReleaseContractFailureReason.InvalidArtifact);
@@ -128,7 +128,7 @@ public static class ReleaseContractValidator
         if ((compatibility.MinimumAgentVersion is not null && !IsSemVer(compatibility.MinimumAgentVersion)) ||
             (compatibility.MinimumWindowsServiceVersion is not null &&
              !IsSemVer(compatibility.MinimumWindowsServiceVersion)) ||
-            compatibility.MinimumSchemaVersion is <= 0 or > 9007199254740991L ||
+            compatibility.MinimumSchemaVersion is <= 0 or > ReleaseContractV1.MaximumCanonicalInteger ||
             !ContainsUniqueMatches(compatibility.ProtocolVersions, ProtocolPattern) ||
             !ContainsUniqueMatches(compatibility.RequiredCapabilities, CapabilityPattern))
         {
@@ -281,7 +281,7 @@ public static class ReleaseContractValidator
 
     private static void ValidateSchemaVersion(int schemaVersion)
     {
-        if (schemaVersion != 1)
+        if (schemaVersion != ReleaseContractV1.SchemaVersion)
         {
             throw Failure(ReleaseContractFailureReason.UnsupportedSchemaVersion);
         }
