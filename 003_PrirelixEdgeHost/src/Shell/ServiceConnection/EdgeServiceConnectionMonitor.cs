@@ -75,7 +75,7 @@ internal sealed class EdgeServiceConnectionMonitor
         where T : class
     {
         string requestId = "edgehost-" + Guid.NewGuid().ToString("N");
-        await ControlFrameCodec.WriteRequestAsync(connection, new ControlRequestEnvelope(1, requestId, operation, EmptyPayload), cancellationToken).ConfigureAwait(false);
+        await ControlFrameCodec.WriteRequestAsync(connection, new ControlRequestEnvelope(ControlProtocolV1.SchemaVersion, requestId, operation, EmptyPayload), cancellationToken).ConfigureAwait(false);
         var response = await ControlFrameCodec.ReadResponseAsync(connection, requestId, cancellationToken).ConfigureAwait(false) ??
             throw new EdgeServiceConnectionException(EdgeServiceConnectionFailure.PipeUnavailable);
         return response is { Ok: true, Payload: { } payload }

@@ -18,7 +18,7 @@ internal sealed class NamedPipeFrontendDiagnosticsClient : IFrontendDiagnosticsC
 
     private static readonly JsonSerializerOptions PayloadOptions = JsonSerializerOptions.Strict;
 
-    internal NamedPipeFrontendDiagnosticsClient() : this("Prirelix.Edge.Control.v1") { }
+    internal NamedPipeFrontendDiagnosticsClient() : this(ControlProtocolV1.PipeName) { }
 
     internal NamedPipeFrontendDiagnosticsClient(string pipeName)
     {
@@ -49,9 +49,9 @@ internal sealed class NamedPipeFrontendDiagnosticsClient : IFrontendDiagnosticsC
             await connection.ConnectAsync(cancellation.Token).ConfigureAwait(false);
             string requestId = "edgehost-" + Guid.NewGuid().ToString("N");
             var request = new ControlRequestEnvelope(
-                1,
+                ControlProtocolV1.SchemaVersion,
                 requestId,
-                "runtime.diagnostics.frontend",
+                ControlOperations.RuntimeDiagnosticsFrontend,
                 JsonSerializer.SerializeToElement(
                     new FrontendDiagnosticsIngressPayloadV1(1, envelope),
                     PayloadOptions));
