@@ -67,7 +67,7 @@ internal sealed class NamedPipeBootstrapServiceReadinessProbe : IBootstrapServic
         await connection.ConnectAsync(cancellation.Token).ConfigureAwait(false);
         string requestId = "edgeupdater-" + Guid.NewGuid().ToString("N");
         using var emptyPayload = JsonDocument.Parse("{}");
-        var request = new ControlRequestEnvelope(1, requestId, ControlOperations.RuntimeStatusGet, emptyPayload.RootElement);
+        var request = new ControlRequestEnvelope(ControlProtocolV1.SchemaVersion, requestId, ControlOperations.RuntimeStatusGet, emptyPayload.RootElement);
         await ControlFrameCodec.WriteRequestAsync(connection, request, cancellation.Token).ConfigureAwait(false);
         var response = await ControlFrameCodec.ReadResponseAsync(connection, requestId, cancellation.Token).ConfigureAwait(false);
         if (response is not { Ok: true, Payload: { } payload })
