@@ -157,8 +157,8 @@ internal sealed class TaskSchedulerBootstrapHostController : IBootstrapHostContr
         dynamic? principal = null;
         dynamic? triggers = null;
         dynamic? actions = null;
-        dynamic? action0 = null;
-        dynamic? trigger0 = null;
+        dynamic? taskAction = null;
+        dynamic? taskTrigger = null;
 
         try
         {
@@ -185,23 +185,23 @@ internal sealed class TaskSchedulerBootstrapHostController : IBootstrapHostContr
                 throw new InvalidOperationException("edge.bootstrap.hostTaskContractInvalid");
             }
 
-            trigger0 = triggers.Item(1);
-            action0 = actions.Item(1);
+            taskTrigger = triggers.Item(1);
+            taskAction = actions.Item(1);
             string expectedExecutable = ResolveExpectedHostExecutable();
             // Besides the shape checks, the host binary must exist at the Program Files path, no
             // component of that path may be a reparse point, and the action must run exactly that
             // file with no arguments and no working directory.
-            if ((int)trigger0.Type != TaskTriggerLogon ||
-                !string.IsNullOrEmpty((string)trigger0.UserId) ||
-                (int)action0.Type != TaskActionExec ||
+            if ((int)taskTrigger.Type != TaskTriggerLogon ||
+                !string.IsNullOrEmpty((string)taskTrigger.UserId) ||
+                (int)taskAction.Type != TaskActionExec ||
                 !File.Exists(expectedExecutable) ||
                 PathContainsReparsePoint(expectedExecutable) ||
                 !string.Equals(
-                    Path.GetFullPath((string)action0.Path),
+                    Path.GetFullPath((string)taskAction.Path),
                     expectedExecutable,
                     StringComparison.OrdinalIgnoreCase) ||
-                !string.IsNullOrEmpty((string)action0.Arguments) ||
-                !string.IsNullOrEmpty((string)action0.WorkingDirectory))
+                !string.IsNullOrEmpty((string)taskAction.Arguments) ||
+                !string.IsNullOrEmpty((string)taskAction.WorkingDirectory))
             {
                 throw new InvalidOperationException("edge.bootstrap.hostTaskContractInvalid");
             }
@@ -215,9 +215,9 @@ internal sealed class TaskSchedulerBootstrapHostController : IBootstrapHostContr
             // Releases run from the innermost object to the service. Null and non-COM values are
             // ignored, so a failure partway through acquisition still releases whatever was
             // obtained.
-            ReleaseComObject(action0);
+            ReleaseComObject(taskAction);
             ReleaseComObject(actions);
-            ReleaseComObject(trigger0);
+            ReleaseComObject(taskTrigger);
             ReleaseComObject(triggers);
             ReleaseComObject(principal);
             ReleaseComObject(definition);
