@@ -21,7 +21,7 @@ internal static class ReleasePayloadBuildCommand
         {
             // Accepts only second-precision UTC text ending in a literal Z, parsed with the
             // invariant culture and kept as UTC.
-            var builtAtUnixMilliseconds = DateTimeOffset.ParseExact(
+            var createdAt = DateTimeOffset.ParseExact(
                     args[4],
                     "yyyy-MM-dd'T'HH:mm:ss'Z'",
                     CultureInfo.InvariantCulture,
@@ -31,7 +31,7 @@ internal static class ReleasePayloadBuildCommand
                 args[2],
                 BuildMetadataReader.Read(Assembly.GetExecutingAssembly()),
                 args[3],
-                builtAtUnixMilliseconds);
+                createdAt);
             return 0;
         }
         catch (Exception exception) when (exception is not OutOfMemoryException and
