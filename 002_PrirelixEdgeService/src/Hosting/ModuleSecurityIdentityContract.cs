@@ -3,7 +3,7 @@ using System.Security.Principal;
 namespace Prirelix.Edge.Service.Hosting;
 
 /// <summary>
-/// Centralizes the fail-closed S205 module account and logon SID. Module
+/// Centralizes the fail-closed module account and logon SID. Module
 /// record, host signature, launch, restart and reconcile all consume this one
 /// contract instead of translating arbitrary module text to an account.
 /// </summary>

@@ -5,7 +5,7 @@ namespace Prirelix.Edge.Service.ControlPipe.Restart;
 /// <summary>
 /// Ready (NotComposed) stand-in coordinator for runtime restart bootstrap handling.
 /// It performs no runtime mutation and reports that no coordinator capability is
-/// composed in this slice.
+/// composed.
 /// </summary>
 internal sealed class NotComposedEdgeRuntimeRestartCoordinator : IEdgeRuntimeRestartCoordinator
 {
