@@ -15,8 +15,7 @@ internal static class BootstrapUpdaterTaskIdentity
         string baseDirectory = AppContext.BaseDirectory;
         // Expects the updater in a sibling folder named after the task, one level above the
         // service's base directory.
-        string combined = Path.Combine(baseDirectory, "..", TaskName, "Prirelix.Edge.Updater.exe");
-        return Path.GetFullPath(combined);
+        return Path.GetFullPath(Path.Combine(baseDirectory, "..", TaskName, "Prirelix.Edge.Updater.exe"));
     }
 
     /// <summary>

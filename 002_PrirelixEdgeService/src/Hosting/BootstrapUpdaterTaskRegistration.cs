@@ -30,9 +30,8 @@ internal static class BootstrapUpdaterTaskRegistration
         updaterExecutablePath = null;
         if (args is not null && args.Length == 2 && args[0] == "install-updater-task")
         {
-            var executablePath = args[1];
             command = BootstrapUpdaterTaskRegistrationCommand.Install;
-            updaterExecutablePath = executablePath;
+            updaterExecutablePath = args[1];
             return true;
         }
 
