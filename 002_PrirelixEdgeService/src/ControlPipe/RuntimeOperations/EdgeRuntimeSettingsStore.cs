@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Prirelix.Edge.Contracts.Control;
 using Prirelix.Edge.Service.Hosting;
-using ServiceReleaseFiles = Prirelix.Edge.Service.Releases.DurableAtomicFile;
 
 namespace Prirelix.Edge.Service.ControlPipe.RuntimeOperations;
 
@@ -367,7 +366,7 @@ internal sealed class EdgeRuntimeSettingsStore
                 // partial file at the target path.
                 stream.Flush(flushToDisk: true);
             }
-            ServiceReleaseFiles.Replace(temporaryPath, path);
+            Releases.DurableAtomicFile.Replace(temporaryPath, path);
         }
         finally
         {
