@@ -139,7 +139,7 @@ internal sealed class AdministrativeUpdateControlRequestDispatcher : IControlReq
 
     private static ControlResponseEnvelope Ok<TPayload>(ControlRequestEnvelope request, TPayload payload) =>
         new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             true,
             JsonSerializer.SerializeToElement(payload, PayloadOptions),
@@ -147,7 +147,7 @@ internal sealed class AdministrativeUpdateControlRequestDispatcher : IControlReq
 
     private static ControlResponseEnvelope Error(ControlRequestEnvelope request, string code, string messageKey) =>
         new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             false,
             default,

@@ -42,7 +42,7 @@ internal sealed class AuthorizationControlRequestDispatcher : IControlRequestDis
 
     private static ControlResponseEnvelope Forbidden(ControlRequestEnvelope request) =>
         new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             false,
             default,

@@ -148,7 +148,7 @@ internal sealed class ControlledRestartControlRequestDispatcher : IControlReques
 
     private static ControlResponseEnvelope Ok<TPayload>(ControlRequestEnvelope request, TPayload payload) =>
         new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             true,
             JsonSerializer.SerializeToElement(payload, PayloadOptions),
@@ -159,7 +159,7 @@ internal sealed class ControlledRestartControlRequestDispatcher : IControlReques
         string code,
         string messageKey) =>
         new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             false,
             default,

@@ -84,7 +84,7 @@ internal sealed class DiagnosticsCollectControlRequestDispatcher : IControlReque
 
     private static ControlResponseEnvelope Ok<TPayload>(ControlRequestEnvelope request, TPayload payload)
         where TPayload : notnull => new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             true,
             JsonSerializer.SerializeToElement(payload, PayloadOptions),
@@ -94,7 +94,7 @@ internal sealed class DiagnosticsCollectControlRequestDispatcher : IControlReque
         ControlRequestEnvelope request,
         string code,
         string messageKey) => new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             false,
             null,

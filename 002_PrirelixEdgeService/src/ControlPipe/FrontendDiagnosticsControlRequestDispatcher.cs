@@ -88,7 +88,7 @@ internal sealed class FrontendDiagnosticsControlRequestDispatcher : IControlRequ
         }
         FrontendDiagnosticsIngressResultV1 result = new(1, true);
         ControlResponseEnvelope response = new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             true,
             JsonSerializer.SerializeToElement(result, PayloadOptions),
@@ -216,7 +216,7 @@ internal sealed class FrontendDiagnosticsControlRequestDispatcher : IControlRequ
         string messageKey)
     {
         return new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             false,
             null,

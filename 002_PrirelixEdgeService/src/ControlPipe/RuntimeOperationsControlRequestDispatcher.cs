@@ -163,7 +163,7 @@ internal sealed class RuntimeOperationsControlRequestDispatcher : IControlReques
         TPayload payload)
     {
         return new ControlResponseEnvelope(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             true,
             JsonSerializer.SerializeToElement(payload, PayloadOptions),
@@ -176,7 +176,7 @@ internal sealed class RuntimeOperationsControlRequestDispatcher : IControlReques
         string messageKey)
     {
         return new ControlResponseEnvelope(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             false,
             null,

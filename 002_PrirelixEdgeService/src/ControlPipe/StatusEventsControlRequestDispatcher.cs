@@ -169,7 +169,7 @@ internal sealed class StatusEventsControlRequestDispatcher : IControlRequestDisp
         TPayload payload)
     {
         return new ControlResponseEnvelope(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             true,
             JsonSerializer.SerializeToElement(payload, PayloadOptions),

@@ -20,7 +20,7 @@ internal sealed class UnimplementedControlRequestDispatcher : IControlRequestDis
         ArgumentNullException.ThrowIfNull(request);
         ControlError error = new(ErrorCode, MessageKey, CreateCorrelationId());
         ControlResponseEnvelope response = new(
-            1,
+            ControlProtocolV1.SchemaVersion,
             request.RequestId,
             false,
             null,

@@ -39,7 +39,7 @@ internal sealed class EdgeObservedStateProvider : IEdgeObservedStateProvider
                 module.Required,
                 MapModuleState(module.State)))];
         var observed = new EdgeObservedStateV1(
-            1,
+            EdgeObservedStateValuesV1.SchemaVersion,
             FormatTimestamp(snapshot.GeneratedAt),
             new EdgeObservedServiceV1(
                 snapshot.Build.Product,
