@@ -408,7 +408,7 @@ internal static class Program
                 build.ComponentVersion,
                 1,
                 new HashSet<string>(
-                    new[] { 1.ToString() },
+                    new[] { "1" },
                     StringComparer.Ordinal),
                 new HashSet<string>(
                     EdgeHostCapabilitiesV1.All,
