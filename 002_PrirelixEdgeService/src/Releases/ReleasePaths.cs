@@ -44,12 +44,12 @@ internal static class ReleaseDirectoryName
                 continue;
             }
 
-            // Despite its name this holds the raw character, so uppercase hex is tested separately
+            // This holds the raw character, so uppercase hex is tested separately
             // below.
-            var lower = value[index];
-            var decimalDigit = lower is >= '0' and <= '9';
-            var lowercaseHex = lower is >= 'a' and <= 'f';
-            var uppercaseHex = lower is >= 'A' and <= 'F';
+            var character = value[index];
+            var decimalDigit = character is >= '0' and <= '9';
+            var lowercaseHex = character is >= 'a' and <= 'f';
+            var uppercaseHex = character is >= 'A' and <= 'F';
             if (!decimalDigit && !lowercaseHex && !uppercaseHex)
             {
                 return false;
