@@ -60,7 +60,7 @@ internal sealed class ReleaseGarbageCollector
         // fails closed; its absence means this machine has not adopted one yet.
         var active = RequireReadableState(
             releaseStateReader.LoadActive(),
-            requireState: true);
+            isActive: true);
         if (active is null)
         {
             return ReleaseGarbageCollectionResult.DeferredWithoutActiveRelease;
@@ -70,7 +70,7 @@ internal sealed class ReleaseGarbageCollector
         // risk deleting the rollback target.
         var previous = RequireReadableState(
             releaseStateReader.LoadPrevious(),
-            requireState: false);
+            isActive: false);
         // Ordinal comparison: release ids differing only in case are treated as different
         // releases.
         var protectedIds = new HashSet<string>(StringComparer.Ordinal) { active.ReleaseId };
@@ -109,28 +109,28 @@ internal sealed class ReleaseGarbageCollector
 
     /// <summary>
     /// Loaded with no state, Corrupt and any unknown outcome all throw; only NotFound yields null.
-    /// requireState selects which failure reason names the selection.
+    /// isActive selects which failure reason names the selection.
     /// </summary>
     private static ReleaseActivationState? RequireReadableState(
         ReleaseActivationStateLoadResult result,
-        bool requireState)
+        bool isActive)
     {
         return result.Outcome switch
         {
             ReleaseActivationStateLoadOutcome.Loaded =>
                 result.State ?? throw new ReleaseGarbageCollectionException(
-                    requireState
+                    isActive
                         ? ReleaseGarbageCollectionFailureReason.ActiveStateCorrupt
                         : ReleaseGarbageCollectionFailureReason.PreviousStateCorrupt),
             ReleaseActivationStateLoadOutcome.NotFound =>
                 null,
             ReleaseActivationStateLoadOutcome.Corrupt =>
                 throw new ReleaseGarbageCollectionException(
-                    requireState
+                    isActive
                         ? ReleaseGarbageCollectionFailureReason.ActiveStateCorrupt
                         : ReleaseGarbageCollectionFailureReason.PreviousStateCorrupt),
             _ => throw new ReleaseGarbageCollectionException(
-                    requireState
+                    isActive
                         ? ReleaseGarbageCollectionFailureReason.ActiveStateCorrupt
                         : ReleaseGarbageCollectionFailureReason.PreviousStateCorrupt),
         };
