@@ -88,11 +88,11 @@ internal static class InitialReleaseStager
         {
             InitialReleaseManifestGenerator.Generate(install, content, metadata, reader); var verified = ReadVerifiedManifest(content);
             var manifest = verified.Document.Manifest; var modules = ReadModuleSetBytes(content); staging = releases.BeginStaging(manifest.ReleaseId);
-            await ExtractArtifactsAsync(content, manifest, staging, token).ConfigureAwait(false); var files = ContentFiles(staging); var oldFiles = ContentFiles(source); bool layout = LayoutMatches(source, modules);
+            await ExtractArtifactsAsync(content, manifest, staging, token).ConfigureAwait(false); var files = ContentFiles(staging); var oldFiles = ContentFiles(source); bool layoutMatches = LayoutMatches(source, modules);
             // When the module layout matches and every content file has the same relative path and
             // hash as the active release, there is nothing to stage. The staging directory is
             // aborted and cleared so the finally block does not abort it a second time.
-            if (layout && files.Count == oldFiles.Count && files.All(p => oldFiles.TryGetValue(p.Key, out string? old) && old == p.Value)) { releases.AbortStaging(staging); staging = null; return; }
+            if (layoutMatches && files.Count == oldFiles.Count && files.All(p => oldFiles.TryGetValue(p.Key, out string? old) && old == p.Value)) { releases.AbortStaging(staging); staging = null; return; }
             // A corrupt journal, or a journal whose current operation is not yet terminal, blocks
             // a new operation. This keeps two updates from being staged over each other.
             var journal = new Prirelix.Edge.Service.Updates.UpdateJournalStore(paths.UpdateJournalPath); var load = journal.Load(); if (load.Outcome == Prirelix.Edge.Service.Updates.UpdateJournalLoadOutcome.Corrupt || load.Outcome == Prirelix.Edge.Service.Updates.UpdateJournalLoadOutcome.Loaded && !Prirelix.Edge.Service.Updates.UpdateOperationStateTransitions.IsTerminal(load.Snapshot!.CurrentState)) { throw new InvalidDataException("edge.update.operationConflict"); }
@@ -110,7 +110,7 @@ internal static class InitialReleaseStager
             // previous handoff exists, and that handoff lists exactly the same file paths,
             // compared in ordinal order. Otherwise layoutKnown is false and MigrationPolicy
             // returns "forward-only".
-            string policy = MigrationPolicy(previous?.TargetStorages, catalog, inspected, layout && previous is not null && previous.Files.Keys.Order(StringComparer.Ordinal).SequenceEqual(files.Keys.Order(StringComparer.Ordinal))); manifest = manifest with { MigrationPolicy = policy };
+            string policy = MigrationPolicy(previous?.TargetStorages, catalog, inspected, layoutMatches && previous is not null && previous.Files.Keys.Order(StringComparer.Ordinal).SequenceEqual(files.Keys.Order(StringComparer.Ordinal))); manifest = manifest with { MigrationPolicy = policy };
             byte[] manifestBytes = ReleaseContractJson.SerializeManifest(manifest); string manifestSha = Prirelix.Edge.Service.Updates.LocalInstallerHandoff.Hash(manifestBytes);
             // The rewritten manifest replaces the generated one, because its MigrationPolicy
             // changed. The digest sidecar and the DPAPI proof are computed over these exact bytes.
