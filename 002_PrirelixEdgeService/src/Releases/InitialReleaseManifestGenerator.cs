@@ -33,7 +33,7 @@ internal static class InitialReleaseManifestGenerator
             var sourcePath = Path.Combine(installDirectory, component.SourceRelativePath.Replace('/', Path.DirectorySeparatorChar));
             // Held open with FileShare.Read for the whole iteration so the executable cannot be
             // replaced or deleted between reading migration info, zipping and hashing.
-            using var backendSource = component.SourceKind == InitialReleaseSourceKind.File
+            using var executableSource = component.SourceKind == InitialReleaseSourceKind.File
                 ? File.Open(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read)
                 : null;
             IReadOnlyList<BinaryStorageMigrationInfo>? migrationInfo = null;
