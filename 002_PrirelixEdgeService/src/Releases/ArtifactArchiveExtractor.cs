@@ -189,9 +189,9 @@ internal sealed class ArtifactArchiveExtractor
 
         // A file may not also be a parent of another entry, e.g. "x" and "x/y.txt" or "x/y/";
         // otherwise the folder creation for "x/y.txt" would fail partway through extraction.
-        foreach (string filePath in seenPaths)
+        foreach (string entryPath in seenPaths)
         {
-            foreach (string parent in EnumerateParents(filePath))
+            foreach (string parent in EnumerateParents(entryPath))
             {
                 if (filePaths.Contains(parent))
                 {
