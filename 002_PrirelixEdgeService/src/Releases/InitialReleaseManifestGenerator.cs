@@ -95,7 +95,7 @@ internal static class InitialReleaseManifestGenerator
                 modules.Add(module);
         }
         var manifest = new ReleaseManifestV1(
-            1,
+            ReleaseContractV1.SchemaVersion,
             publication?.ReleaseId ?? Guid.CreateVersion7().ToString("D"),
             componentVersions.ReleaseVersion,
             (publication?.CreatedAt ?? DateTimeOffset.UtcNow).ToString(CreatedAtFormat, CultureInfo.InvariantCulture),
@@ -103,7 +103,7 @@ internal static class InitialReleaseManifestGenerator
             artifacts,
             new ReleaseCompatibilityV1(null, null, null, null, null),
             "forward-only");
-        var moduleSet = new WindowsModuleSetV1(1, modules);
+        var moduleSet = new WindowsModuleSetV1(ReleaseContractV1.SchemaVersion, modules);
         // Validation runs before anything is written, so an invalid manifest or module set leaves
         // no manifest files in the output directory.
         ReleaseContractValidator.Validate(moduleSet, manifest);
