@@ -10,7 +10,7 @@ namespace Prirelix.Edge.Service.Updates;
 /// drive the <see cref="UpdateJournalFailureReason.WriteFailure"/> and
 /// <see cref="UpdateJournalLoadOutcome.Corrupt"/> branches directly without needing a real lock or
 /// real disk exhaustion, which is not reliably reproducible on a developer workstation. No other
-/// part of V4 abstracts the file system this way; this seam is intentionally scoped to the update
+/// part of the system abstracts the file system this way; this seam is intentionally scoped to the update
 /// journal.
 /// </remarks>
 internal interface IUpdateJournalFileSystem

@@ -11,7 +11,7 @@ namespace Prirelix.Edge.Service.Updates;
 /// statically lets the reachability tests drive every
 /// <see cref="UpdatePreflightFailureReason"/> value directly without needing a real ProgramData
 /// unavailability event or real disk exhaustion, which is not reliably reproducible on a developer
-/// workstation. No other part of V4 abstracts the file system this way; this seam is intentionally
+/// workstation. No other part of the system abstracts the file system this way; this seam is intentionally
 /// scoped to the update preflight workflow.
 /// </remarks>
 internal interface IUpdatePreflightFileSystem

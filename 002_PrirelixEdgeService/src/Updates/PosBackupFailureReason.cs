@@ -5,7 +5,7 @@ namespace Prirelix.Edge.Service.Updates;
 /// </summary>
 /// <remarks>
 /// Each value names exactly one prohibited outcome this boundary must report without
-/// silently succeeding (research D-010). "Succeeded" here means the boundary reported a backup
+/// silently succeeding. "Succeeded" here means the boundary reported a backup
 /// artifact that was verified to exist and to be non-empty.
 /// </remarks>
 internal enum PosBackupFailureReason

@@ -65,7 +65,7 @@ internal enum UpdateMigrationClass
 /// Failure kinds for the stop → switch → start update coordinator.
 /// </summary>
 /// <remarks>
-/// Each value names exactly one prohibited outcome the coordinator must report without activating an incompatible release (FR-021).
+/// Each value names exactly one prohibited outcome the coordinator must report without activating an incompatible release.
 /// Callers use this reason set to distinguish preflight, stop, verification, and start failures.
 /// </remarks>
 internal enum UpdateActivationFailureReason
@@ -94,7 +94,7 @@ internal enum UpdateActivationFailureReason
 /// </summary>
 /// <remarks>
 /// Each value names exactly one prohibited outcome the coordinator must report without reporting
-/// rollback success for an incomplete operation (research D-011, D-012).
+/// rollback success for an incomplete operation.
 /// </remarks>
 internal enum UpdateRollbackFailureReason
 {
@@ -111,7 +111,7 @@ internal enum UpdateRollbackFailureReason
 }
 
 /// <summary>
-/// V4-owned persistent state for one update operation.
+/// Persistent state for one update operation.
 /// </summary>
 /// <remarks>
 /// Deliberately disjoint from Supervision's <c>ModuleRuntimeState</c>, so the update workflow
@@ -191,7 +191,7 @@ internal enum UpdateOperationEvidenceLoadOutcome
 }
 
 /// <summary>
-/// V4-owned production update recovery decisions.
+/// Production update recovery decisions.
 /// </summary>
 /// <remarks>
 /// Deliberately a separate enum from Supervision's recovery kinds.
@@ -214,11 +214,11 @@ internal enum UpdateRecoveryDisposition
 }
 
 /// <summary>
-/// Why V4 rollback/recovery could not complete safely.
+/// Why rollback/recovery could not complete safely.
 /// </summary>
 /// <remarks>
-/// Each value names exactly one condition V4 must abort on without mutating the release pointer,
-/// module config, database, snapshots, or releases (FR-030) — never a repair, retry, or partial
+/// Each value names exactly one condition recovery must abort on without mutating the release pointer,
+/// module config, database, snapshots, or releases — never a repair, retry, or partial
 /// rollback success.
 /// </remarks>
 internal enum UpdateRecoveryFailureReason

@@ -6,10 +6,6 @@ namespace Prirelix.Edge.Service.Updates;
 /// <summary>
 /// Update activation driver を表す。
 /// </summary>
-/// <remarks>
-/// 関連要件: NFR-016, EXT-007, Provisioning-Install-Update.md §5
-/// 関連設計: Updates/UpdateOperation.cs, Releases/ReleaseStateStore.cs
-/// </remarks>
 internal sealed class UpdateActivationDriver
 {
     private readonly UpdateJournalStore journalStore;
@@ -23,10 +19,10 @@ internal sealed class UpdateActivationDriver
     /// <see cref="UpdateActivationDriver"/> を初期化する。
     /// </summary>
     /// <param name="journalStore">状態遷移を記録する update journal。</param>
-    /// <param name="preflightCheck">mutation 前の required workflow (NFR-016) evaluator。</param>
-    /// <param name="backupExecutor">backup (EXT-007) executor。</param>
-    /// <param name="releaseStateStore">active / previous current-pointer (EXT-007) store。</param>
-    /// <param name="posCoreReadinessChecker">POS core readiness (HR-04) checker。</param>
+    /// <param name="preflightCheck">mutation 前の required workflow evaluator。</param>
+    /// <param name="backupExecutor">backup executor。</param>
+    /// <param name="releaseStateStore">active / previous current-pointer store。</param>
+    /// <param name="posCoreReadinessChecker">POS core readiness checker。</param>
     /// <param name="timeProvider">テスト制御用の時刻取得元。省略時は <see cref="TimeProvider.System"/>。</param>
     /// <exception cref="ArgumentNullException">必須依存物がnull</exception>
     internal UpdateActivationDriver(
@@ -149,7 +145,7 @@ internal sealed class UpdateActivationDriver
             return this.FailPostMutation(request, UpdateActivationFailureReason.RequiredModuleNotReady);
         }
 
-        // POS core readiness(HR-04)は、POS core module の起動結果または
+        // POS core readinessは、POS core module の起動結果または
         // checker の種類に応じて評価する。
         if (((request.PosCoreModuleId is { } posCoreId)
                 && startResult[posCoreId].Kind == ModuleStartupOutcomeKind.Started)
@@ -227,7 +223,7 @@ internal sealed class UpdateActivationDriver
         return new DateTimeOffset(value.Ticks - (value.Ticks % TimeSpan.TicksPerSecond), TimeSpan.Zero);
     }
 
-    /// <remarks>処理を継続してはならない致命的例外(EXT-014)。</remarks>
+    /// <remarks>処理を継続してはならない致命的例外。</remarks>
     private static bool IsFatal(Exception exception)
     {
         // Only these three types count as fatal. Every other exception, including
@@ -241,10 +237,6 @@ internal sealed class UpdateActivationDriver
 /// <summary>
 /// Update activation の入力を表す。
 /// </summary>
-/// <remarks>
-/// 関連要件: NFR-016, EXT-007, Provisioning-Install-Update.md §5
-/// 関連設計: Updates/UpdateOperation.cs
-/// </remarks>
 internal sealed record UpdateActivationRequest(
     string OperationId,
     UpdatePreflightRequest PreflightRequest,
@@ -258,10 +250,6 @@ internal sealed record UpdateActivationRequest(
 /// <summary>
 /// Activation の結果を表す。
 /// </summary>
-/// <remarks>
-/// 関連要件: NFR-016, EXT-007
-/// 関連設計: Updates/UpdateOperation.cs
-/// </remarks>
 internal sealed record UpdateActivationResult(
     bool Succeeded,
     ModuleSupervisorReadiness? Readiness,

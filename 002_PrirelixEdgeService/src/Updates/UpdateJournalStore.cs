@@ -3,19 +3,11 @@ namespace Prirelix.Edge.Service.Updates;
 /// <summary>
 /// Update journal の 1 行を表す。
 /// </summary>
-/// <remarks>
-/// 関連要件: NFR-016
-/// 関連設計: Updates/UpdateJournalStore.cs
-/// </remarks>
 internal sealed record UpdateJournalEntry(int Sequence, UpdateOperationState State, DateTimeOffset RecordedAt);
 
 /// <summary>
 /// Update journal の最終状態を表す。
 /// </summary>
-/// <remarks>
-/// 関連要件: NFR-016
-/// 関連設計: Updates/UpdateJournalStore.cs
-/// </remarks>
 internal sealed record UpdateJournalSnapshot(string OperationId, IReadOnlyList<UpdateJournalEntry> Entries)
 {
     /// <summary>
@@ -32,10 +24,6 @@ internal sealed record UpdateJournalSnapshot(string OperationId, IReadOnlyList<U
 /// <summary>
 /// Update journal load の結果を表す。
 /// </summary>
-/// <remarks>
-/// 関連要件: NFR-016
-/// 関連設計: Updates/UpdateJournalStore.cs
-/// </remarks>
 internal sealed record UpdateJournalLoadResult(UpdateJournalLoadOutcome Outcome, UpdateJournalSnapshot? Snapshot)
 {
     /// <summary>
