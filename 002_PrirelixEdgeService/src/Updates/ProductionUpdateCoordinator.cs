@@ -725,7 +725,7 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
                     maintenance,
                     readinessChecker,
                     posCoreModuleId is not null);
-                var result2 = await new UpdateActivationDriver(
+                var activation = await new UpdateActivationDriver(
                         journalStore,
                         new UpdatePreflightCheck(releaseStore),
                         new PosSafeBackupExecutor(snapshotRunner, new PosSafeBackupFileSystem()),
@@ -749,7 +749,7 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
                                 evidence.MigrationClass,
                                 () => handoff.RememberActive(binding, verificationProof)),
                             token).ConfigureAwait(false);
-                if (result2.Succeeded)
+                if (activation.Succeeded)
                 {
                     // The pending handoff is finished before the target starts, so a later startup
                     // takes the completed-operation path.
@@ -1300,14 +1300,14 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
             var staged = false;
             try
             {
-                var scopedNode = Path.Combine(
+                var maintenanceExecutablePath = Path.Combine(
                     paths.ReleasesDirectory,
                     command.PreviousReleaseId,
                     "modules",
                     PosCoreModuleId,
                     "Prirelix.Edge.Backend.SqliteMaintenance.exe");
                 if (!InstalledStorageMaintenance.IsUpdateReady(
-                        scopedNode,
+                        maintenanceExecutablePath,
                         paths.PosEdgeDatabasePath) ||
                     !command.CanApply(timeProvider.GetUtcNow()))
                 {

@@ -21,7 +21,7 @@ internal sealed class VerifiedRemotePayload
     internal ReleaseManifestV1 Manifest { get; }
     internal byte[] ModuleSet { get; }
     internal string StageDirectory => Path.Combine(Directory, "stage");
-    internal static string WorkDirectory(MachineDataPaths paths, string command) => Path.Combine(paths.DownloadsDirectory, "remote-" + command);
+    internal static string WorkDirectory(MachineDataPaths paths, string commandId) => Path.Combine(paths.DownloadsDirectory, "remote-" + commandId);
     /// <summary>
     /// Order matters: the command frame is verified before its size and hash are trusted, and the
     /// archive is verified before extraction and manifest parsing. Any mismatch throws
