@@ -1451,15 +1451,14 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
         {
             return;
         }
-        var remote = binding;
         var active = releaseStateStore.LoadActive();
         var scope = handoff.LoadRemoteScope()
             ?? throw new InvalidDataException();
         if (active.Outcome != ReleaseActivationStateLoadOutcome.Loaded ||
             active.State.ReleaseId != saved.Command.PreviousReleaseId ||
-            remote.SourceReleaseId != active.State.ReleaseId ||
-            remote.RemoteCommand?.Command != saved.Command ||
-            LocalInstallerHandoff.Hash(remote.RemoteCommand.Frame) !=
+            binding.SourceReleaseId != active.State.ReleaseId ||
+            binding.RemoteCommand?.Command != saved.Command ||
+            LocalInstallerHandoff.Hash(binding.RemoteCommand.Frame) !=
                 LocalInstallerHandoff.Hash(saved.Frame))
         {
             throw new InvalidDataException();
@@ -1468,7 +1467,7 @@ internal sealed class ProductionUpdateCoordinator : IProductionUpdateCoordinator
         var updateReady = InstalledStorageMaintenance.IsUpdateReady(
             Path.Combine(
                 paths.ReleasesDirectory,
-                remote.SourceReleaseId,
+                binding.SourceReleaseId,
                 "modules",
                 PosCoreModuleId,
                 "Prirelix.Edge.Backend.SqliteMaintenance.exe"),
