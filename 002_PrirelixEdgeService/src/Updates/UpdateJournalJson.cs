@@ -47,7 +47,7 @@ internal static class UpdateJournalJson
         using (var writer = new Utf8JsonWriter(stream))
         {
             writer.WriteStartObject();
-            writer.WriteNumber("schema_version", 1);
+            writer.WriteNumber("schema_version", UpdateJournalSnapshot.CurrentSchemaVersion);
             writer.WriteString("operation_id", snapshot.OperationId);
             writer.WriteStartArray("entries");
             foreach (var entry in snapshot.Entries)
@@ -86,7 +86,7 @@ internal static class UpdateJournalJson
         var version = RequireProperty(root, "schema_version");
         // Only schema version 1 is accepted; a value like 1.0 or one too large for Int32 fails
         // TryGetInt32 and is rejected.
-        if (version.ValueKind != JsonValueKind.Number || !version.TryGetInt32(out var schemaVersion) || schemaVersion != 1) throw new UpdateJournalException(UpdateJournalFailureReason.MalformedJournal);
+        if (version.ValueKind != JsonValueKind.Number || !version.TryGetInt32(out var schemaVersion) || schemaVersion != UpdateJournalSnapshot.CurrentSchemaVersion) throw new UpdateJournalException(UpdateJournalFailureReason.MalformedJournal);
         var operationId = RequireString(root, "operation_id");
         var entriesElement = RequireProperty(root, "entries");
         if (entriesElement.ValueKind != JsonValueKind.Array) throw new UpdateJournalException(UpdateJournalFailureReason.MalformedJournal);
