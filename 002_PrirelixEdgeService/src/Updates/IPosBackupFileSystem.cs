@@ -4,7 +4,7 @@ namespace Prirelix.Edge.Service.Updates;
 
 /// <summary>
 /// Thin seam over the file system queries used by
-/// <see cref="PosBackupExtractionVerifier"/>.
+/// <see cref="PosSafeBackupExecutor"/>.
 /// </summary>
 /// <remarks>
 /// Abstracting these two queries (instead of calling <see cref="File"/> statically)

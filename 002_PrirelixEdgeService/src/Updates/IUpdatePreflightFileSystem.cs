@@ -4,7 +4,7 @@ namespace Prirelix.Edge.Service.Updates;
 
 /// <summary>
 /// Thin seam over the few file system / drive capacity queries
-/// <see cref="UpdatePreflightService"/> needs.
+/// <see cref="UpdatePreflightCheck"/> needs.
 /// </summary>
 /// <remarks>
 /// Abstracting these instead of calling <see cref="DriveInfo"/> and <see cref="Directory"/>/<see cref="File"/>

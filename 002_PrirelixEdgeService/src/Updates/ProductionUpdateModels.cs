@@ -31,7 +31,7 @@ internal enum ProductionUpdateFailureReason
 /// Each value names exactly one prohibited condition, so a rejected preflight request carries a
 /// reason a caller can act on without inspecting a message. The remaining values after
 /// <see cref="TargetIncompatible"/> each correspond to a single unavailability check performed by
-/// <see cref="UpdatePreflightService"/>.
+/// <see cref="UpdatePreflightCheck"/>.
 /// </remarks>
 internal enum UpdatePreflightFailureReason
 {
