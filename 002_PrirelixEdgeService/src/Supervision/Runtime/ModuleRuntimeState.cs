@@ -1,7 +1,7 @@
 namespace Prirelix.Edge.Service.Supervision.Runtime;
 
 /// <summary>
-/// Supervised lifecycle state per design: runtime-supervision-process-control.md (FR-003).
+/// Supervised lifecycle state.
 /// </summary>
 internal enum ModuleRuntimeState
 {

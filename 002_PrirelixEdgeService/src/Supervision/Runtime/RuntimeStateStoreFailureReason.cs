@@ -3,7 +3,6 @@ namespace Prirelix.Edge.Service.Supervision.Runtime;
 /// <summary>
 /// Describes why a runtime-state file could not be loaded or saved.
 /// </summary>
-/// <remarks>Maps to store-schema.md §6.4 failure reasons.</remarks>
 internal enum RuntimeStateStoreFailureReason
 {
     /// <summary>
