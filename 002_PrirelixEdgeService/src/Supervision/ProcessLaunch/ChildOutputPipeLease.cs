@@ -75,11 +75,11 @@ internal sealed class ChildOutputPipeLease : IDisposable
         {
             // Wraps the handle without taking ownership (false), so the pipe is closed only
             // through the SafeKernelHandle.
-            using var stream0 = new FileStream(new SafeFileHandle(handle.DangerousGetHandle(), false),
+            using var pipeStream = new FileStream(new SafeFileHandle(handle.DangerousGetHandle(), false),
                 FileAccess.Read, 4096, false);
             // The throwing UTF-8 decoder makes invalid bytes end the drain with an
             // invalid_encoding marker instead of logging replacement characters.
-            using var reader = new StreamReader(stream0, new UTF8Encoding(false, true), false, -1, false);
+            using var reader = new StreamReader(pipeStream, new UTF8Encoding(false, true), false, -1, false);
             while (!cancellationToken.IsCancellationRequested)
             {
                 var line = reader.ReadLine();

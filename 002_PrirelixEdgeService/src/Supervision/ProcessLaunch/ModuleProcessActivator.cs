@@ -35,16 +35,16 @@ internal sealed class ModuleProcessActivator
             job.Dispose();
             throw;
         }
-        ChildOutputPipeLease? monitor = null;
+        ChildOutputPipeLease? childOutput = null;
         try
         {
             // Assignment comes before resume so the child never runs outside the kill-on-close
             // job.
             job.Assign(handles.ProcessHandle);
-            monitor = handles.DetachChildOutput();
+            childOutput = handles.DetachChildOutput();
             // Readers start before resume so early output is drained and the child does not block
             // on a full pipe.
-            monitor?.Start();
+            childOutput?.Start();
             jobNativeApi.ResumeThread(handles.ThreadHandle);
         }
         catch (Exception exception)
@@ -54,7 +54,7 @@ internal sealed class ModuleProcessActivator
             // original one.
             SuspendedModuleProcess.CleanupOwnedHandles(processNativeApi, handles, throwOnFailure: false);
             job.Dispose();
-            monitor?.Dispose();
+            childOutput?.Dispose();
             // Fatal exceptions are rethrown only after cleanup; all others become
             // ModuleProcessLaunchException.
             if (IsFatal(exception))
@@ -68,7 +68,7 @@ internal sealed class ModuleProcessActivator
         // The thread handle is no longer needed once resumed; only the process handle passes to
         // ManagedModuleProcess.
         handles.ThreadHandle.Dispose();
-        return new ManagedModuleProcess(processNativeApi, jobNativeApi, handles.ProcessHandle, handles.ProcessId, job, monitor);
+        return new ManagedModuleProcess(processNativeApi, jobNativeApi, handles.ProcessHandle, handles.ProcessId, job, childOutput);
     }
 
     private ModuleProcessJob CreateJobOrFail()

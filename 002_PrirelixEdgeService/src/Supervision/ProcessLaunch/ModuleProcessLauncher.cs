@@ -61,10 +61,10 @@ internal sealed class ModuleProcessLauncher
         }
 
         // The plan is built only after identity and execution context have both resolved.
-        var executable = ModuleProcessLaunchPlan.Create(module, executionContext);
+        var plan = ModuleProcessLaunchPlan.Create(module, executionContext);
         try
         {
-            return processFactory.CreateSuspended(executable, identity!)
+            return processFactory.CreateSuspended(plan, identity!)
                    ?? throw Failure(ModuleProcessLaunchFailureReason.ProcessCreationFailed);
         }
         catch (ModuleProcessLaunchException)

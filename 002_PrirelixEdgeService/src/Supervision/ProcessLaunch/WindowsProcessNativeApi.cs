@@ -210,9 +210,9 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
                         {
                             TryTerminateMalformedResult(ownedHandles.ProcessHandle);
                         }
-                        catch (WindowsProcessNativeException security)
+                        catch (WindowsProcessNativeException terminationException)
                         {
-                            terminationFailure = security;
+                            terminationFailure = terminationException;
                         }
                         finally
                         {
@@ -553,7 +553,7 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
 
     private static ChildOutputPipes CreateChildOutputPipes()
     {
-        SafeKernelHandle? nullOutput = null;
+        SafeKernelHandle? nullInput = null;
         SafeKernelHandle? outputRead = null;
         SafeKernelHandle? outputWrite = null;
         SafeKernelHandle? errorRead = null;
@@ -563,7 +563,7 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
         {
             // The child's standard input is a device handle opened read-only, so the child never
             // receives a writable pipe for input.
-            nullOutput = WindowsProcessNativeMethods.CreateFile(
+            nullInput = WindowsProcessNativeMethods.CreateFile(
                 "NUL",
                 0x8000_0000,
                 0,
@@ -571,9 +571,9 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
                 WindowsProcessNativeMethods.OpenExisting,
                 WindowsProcessNativeMethods.FileAttributeNormal,
                 nint.Zero);
-            if (nullOutput.IsInvalid)
+            if (nullInput.IsInvalid)
             {
-                nullOutput.Dispose();
+                nullInput.Dispose();
                 throw NativeFailure(
                     WindowsProcessNativeFailureReason.ProcessCreationFailed,
                     Marshal.GetLastWin32Error());
@@ -586,7 +586,7 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
                 || !WindowsProcessNativeMethods.SetHandleInformation(outputRead, 0x0000_0001, 0)
                 || !WindowsProcessNativeMethods.SetHandleInformation(errorRead, 0x0000_0001, 0)
                 || !WindowsProcessNativeMethods.SetHandleInformation(
-                       nullOutput,
+                       nullInput,
                        WindowsProcessNativeMethods.HandleFlagInherit,
                        WindowsProcessNativeMethods.HandleFlagInherit)
                 || !WindowsProcessNativeMethods.SetHandleInformation(
@@ -603,10 +603,10 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
                     Marshal.GetLastWin32Error());
             }
 
-            var handles = new ChildOutputPipes(nullOutput, outputRead, outputWrite, errorRead, errorWrite);
+            var handles = new ChildOutputPipes(nullInput, outputRead, outputWrite, errorRead, errorWrite);
             // Locals are cleared after the pipe set takes ownership, so the finally block does not
             // dispose handles that were handed over.
-            nullOutput = null;
+            nullInput = null;
             outputRead = null;
             outputWrite = null;
             errorRead = null;
@@ -615,7 +615,7 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
         }
         finally
         {
-            nullOutput?.Dispose();
+            nullInput?.Dispose();
             outputRead?.Dispose();
             outputWrite?.Dispose();
             errorRead?.Dispose();
