@@ -583,8 +583,8 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
             // everything created so far is disposed.
             if (!WindowsProcessNativeMethods.CreatePipe(out outputRead, out outputWrite, nint.Zero, 0)
                 || !WindowsProcessNativeMethods.CreatePipe(out errorRead, out errorWrite, nint.Zero, 0)
-                || !WindowsProcessNativeMethods.SetHandleInformation(outputRead, 0x0000_0001, 0)
-                || !WindowsProcessNativeMethods.SetHandleInformation(errorRead, 0x0000_0001, 0)
+                || !WindowsProcessNativeMethods.SetHandleInformation(outputRead, WindowsProcessNativeMethods.HandleFlagInherit, 0)
+                || !WindowsProcessNativeMethods.SetHandleInformation(errorRead, WindowsProcessNativeMethods.HandleFlagInherit, 0)
                 || !WindowsProcessNativeMethods.SetHandleInformation(
                        nullInput,
                        WindowsProcessNativeMethods.HandleFlagInherit,
