@@ -68,10 +68,9 @@ internal static class WindowsCommandLine
 
         // Capacity is length + 1 to leave room for the terminator, because CreateProcessW may
         // modify the command-line buffer.
-        var mutable = new StringBuilder(
+        return new StringBuilder(
             commandLine.ToString(),
             commandLine.Length + 1);
-        return mutable;
     }
 
     private static void AppendExecutable(StringBuilder commandLine, ReadOnlySpan<char> executable)

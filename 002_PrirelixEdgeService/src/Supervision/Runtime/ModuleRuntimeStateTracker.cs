@@ -52,8 +52,7 @@ internal sealed class ModuleRuntimeStateTracker
         lock (gate)
         {
             var from = statesByModule[moduleId];
-            var validated = ModuleRuntimeStateTransitions.RequireValid(from, to);
-            statesByModule[moduleId] = validated;
+            statesByModule[moduleId] = ModuleRuntimeStateTransitions.RequireValid(from, to);
         }
     }
 
