@@ -208,7 +208,7 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
                     {
                         try
                         {
-                            TryTerminateMalformedResult(ownedHandles.ProcessHandle);
+                            TerminateCreatedProcess(ownedHandles.ProcessHandle);
                         }
                         catch (WindowsProcessNativeException terminationException)
                         {
@@ -486,7 +486,7 @@ internal sealed class WindowsProcessNativeApi : IWindowsProcessNativeApi
         return handle is 0 or -1;
     }
 
-    private static void TryTerminateMalformedResult(SafeKernelHandle processHandle)
+    private static void TerminateCreatedProcess(SafeKernelHandle processHandle)
     {
         if (!WindowsProcessNativeMethods.TerminateProcess(
                 processHandle,
