@@ -93,9 +93,9 @@ internal sealed class ModuleRestartScheduler : IAsyncDisposable
 
             // Replacing an existing timer keeps at most one pending restart per module; the newest
             // backoff and attempt number win.
-            if (pendingRestartsByModule.Remove(moduleId, out var ownTimer))
+            if (pendingRestartsByModule.Remove(moduleId, out var existingTimer))
             {
-                ownTimer.Dispose();
+                existingTimer.Dispose();
             }
 
             // One-shot timer: the infinite period means it fires once after the backoff, with the
