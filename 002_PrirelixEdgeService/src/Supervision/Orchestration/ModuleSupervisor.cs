@@ -135,7 +135,7 @@ internal sealed class ModuleSupervisor : IAsyncDisposable
     internal Task StopAllAsync(CancellationToken cancellationToken)
     {
         // Shutdown order stops dependents before the modules they rely on.
-        foreach (Contracts.Releases.WindowsModuleV1 module in ModuleStartupOrder.ComputeShutdownOrder(registry))
+        foreach (WindowsModuleV1 module in ModuleStartupOrder.ComputeShutdownOrder(registry))
         {
             cancellationToken.ThrowIfCancellationRequested();
             StopTrackedModule(module.Id, module.Shutdown.TimeoutSeconds);
@@ -159,7 +159,7 @@ internal sealed class ModuleSupervisor : IAsyncDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(moduleId);
 
-        if (!registry.TryGet(moduleId, out Contracts.Releases.WindowsModuleV1 module))
+        if (!registry.TryGet(moduleId, out WindowsModuleV1 module))
         {
             return ModuleRestartRequestOutcome.NotFound(moduleId);
         }
