@@ -309,7 +309,7 @@ public static class ReleaseContractValidator
 
     /// <summary>
     /// The pattern checks only the shape, so the date and time are parsed again to reject
-    /// impossible days such as 2023-02-30. Fractions and the offset are not parsed, and an 'Hz'
+    /// impossible days such as 2023-02-30. Fractions and the offset are not parsed, and a leap
     /// second of 60 is rejected.
     /// </summary>
     internal static bool IsCanonicalDateTime(string? value)
