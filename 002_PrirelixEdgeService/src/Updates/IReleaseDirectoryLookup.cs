@@ -1,7 +1,7 @@
 namespace Prirelix.Edge.Service.Updates;
 
 /// <summary>
-/// Resolves release ids to release directory paths for acceptance tests.
+/// Resolves release ids to release directory paths.
 /// </summary>
 internal interface IReleaseDirectoryLookup
 {

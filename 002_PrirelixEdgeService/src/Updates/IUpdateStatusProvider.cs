@@ -6,7 +6,7 @@ namespace Prirelix.Edge.Service.Updates;
 internal interface IUpdateStatusProvider
 {
     /// <summary>
-    /// Returns the current update state string for acceptance tests.
+    /// Returns the current update state string.
     /// </summary>
     string GetCurrentState();
 }
